@@ -12,6 +12,12 @@ namespace WELBETOR.Plugins.PointCloud
   {
     public ClassesControl Control { get; private set; }
 
+    public ClassesForm(WelbeTor.Model.Document document, ExternalOperation initialObject)
+      : base(CreateControl(document, initialObject, out ClassesControl control))
+    {
+      Control = control;
+    }
+
     /// <summary>
     /// The out parameter hands the created control back so the form can keep it in Control next to
     /// the returned element.

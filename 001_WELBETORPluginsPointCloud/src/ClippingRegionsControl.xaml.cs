@@ -18,8 +18,6 @@ using DragDropEffects = System.Windows.DragDropEffects;
 using TextBox = System.Windows.Controls.TextBox;
 using WelbeTor.Model;
 using WelbeTor.Plugins.PointCloud;
-using WELBETOR.Plugins.PointCloud.Generic.Extensions;
-using WELBETOR.Plugins.PointCloud.Generic.Helpers;
 using WelbeTor.Model.Model3D;
 
 namespace WELBETOR.Plugins.PointCloud
@@ -75,7 +73,7 @@ namespace WELBETOR.Plugins.PointCloud
         {
             ClippingRegionKindButtonFactory.PopulateGroupedButtons(
                 AddRegionTypesPanel,
-                asToolbarButtons: false,
+                forOperand: false,
                 AddRegionTypeButton_Click);
         }
 

@@ -16,6 +16,12 @@ namespace WELBETOR.Plugins.PointCloud
     {
         public ClippingRegionsControl Control { get; private set; }
 
+        public ClippingRegionsForm(WelbeTor.Model.Document document, ExternalOperation initialObject)
+            : base(CreateControl(document, initialObject, out ClippingRegionsControl control))
+        {
+            Control = control;
+        }
+
         /// <summary>
         /// The control is returned both as the UI element and through the out parameter, so the
         /// form can keep a typed reference to it.

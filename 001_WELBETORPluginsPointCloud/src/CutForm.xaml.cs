@@ -17,6 +17,16 @@ namespace WELBETOR.Plugins.PointCloud
 
 		#endregion // Properties
 
+		#region Constructors
+
+		public CutForm(Document document, ExternalOperation initialObject)
+			: base(CreateControl(document, initialObject, out CutControl control))
+		{
+			Control = control;
+		}
+
+		#endregion // Constructors
+
 		#region Private methods
 
 		private static UIElement CreateControl(Document document, ExternalOperation initialObject, out CutControl control)

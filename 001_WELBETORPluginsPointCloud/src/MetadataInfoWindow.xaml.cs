@@ -37,6 +37,32 @@ namespace WELBETOR.Plugins.PointCloud
             return root;
         }
 
+        /// <summary>
+        /// An object gets a child per property and an array a child per item ("[0]", "[1]", ...);
+        /// any other token is a leaf showing its value.
+        /// </summary>
+        private static MetadataNode CreateNode(string key, JToken token)
+        {
+            var node = new MetadataNode { Key = key };
+
+            if (token is JObject jsonObject)
+            {
+                foreach (var property in jsonObject.Properties())
+                    node.Children.Add(CreateNode(property.Name, property.Value));
+            }
+            else if (token is JArray jsonArray)
+            {
+                for (int i = 0; i < jsonArray.Count; i++)
+                    node.Children.Add(CreateNode("[" + i + "]", jsonArray[i]));
+            }
+            else
+            {
+                node.Value = token.ToString();
+            }
+
+            return node;
+        }
+
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Close();

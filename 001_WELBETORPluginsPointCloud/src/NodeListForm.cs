@@ -27,6 +27,14 @@ namespace WELBETOR.Plugins.PointCloud
             Control?.SetSelectedPoint(point);
         }
 
+        public NodeListForm(ObservableCollection<SelectedPoint> selectedPoints)
+            : base(CreateControl(selectedPoints, out NodeListControl control))
+        {
+            Control = control;
+            Control.SelectedPointChanged += Control_SelectedPointChanged;
+            Control.PointRemoved += Control_PointRemoved;
+        }
+
         private static System.Windows.UIElement CreateControl(ObservableCollection<SelectedPoint> selectedPoints, out NodeListControl control)
         {
             control = new NodeListControl(selectedPoints);

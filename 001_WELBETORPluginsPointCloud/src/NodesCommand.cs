@@ -297,10 +297,10 @@ namespace WELBETOR.Plugins.PointCloud
                     continue;
 
                 Point3D hit = null;
-                double dist = render.PickPointWithDistance(x, y, 2, ref hit);
+                double dist = render.PickPointWithDistance(x, y, 2, out hit);
                 // A negative distance or null hit means nothing was picked.
                 if (hit == null || dist < 0)
-                    dist = render.PickPointWithDistance(x, y, Constants.PickPointTolerance, ref hit);
+                    dist = render.PickPointWithDistance(x, y, Constants.PickPointTolerance, out hit);
                 if (hit != null && dist >= 0 && dist < closestDist)
                 {
                     closestHit = hit;

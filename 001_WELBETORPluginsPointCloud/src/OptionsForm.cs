@@ -19,6 +19,15 @@ namespace WELBETOR.Plugins.PointCloud
         private CheckBox _showDiagonalsCheckBox;
         private CheckBox _drawCSCheckBox;
 
+        public OptionsForm(TransformCommand command)
+            : base(CreateControl(command, out CheckBox showBoundingBoxCheckBox, out CheckBox showDiagonalsCheckBox, out CheckBox drawCSCheckBox))
+        {
+            Command = command;
+            _showBoundingBoxCheckBox = showBoundingBoxCheckBox;
+            _showDiagonalsCheckBox = showDiagonalsCheckBox;
+            _drawCSCheckBox = drawCSCheckBox;
+        }
+
         /// <summary>
         /// With a null command, every box starts checked and enabled and no handlers are attached,
         /// so the boxes change nothing.

@@ -42,6 +42,19 @@ namespace WELBETOR.Plugins.PointCloud
         /// </summary>
         public void SetSeveralPointsFitMethodWithoutNotify(SeveralPointsPlaneFitMethod method) => Control?.SetSeveralPointsFitMethodWithoutNotify(method);
 
+        public PlaneListForm(ObservableCollection<SelectedPlane> selectedPlanes, ObservableCollection<SelectedPoint> severalModePoints)
+            : base(CreateControl(selectedPlanes, severalModePoints, out PlaneListControl control))
+        {
+            Control = control;
+            Control.SelectedPlaneChanged += Control_SelectedPlaneChanged;
+            Control.PlaneRemoved += Control_PlaneRemoved;
+            Control.SeveralPointsModeChanged += Control_SeveralPointsModeChanged;
+            Control.SeveralPointsSelectionChanged += Control_SeveralPointsSelectionChanged;
+            Control.SeveralPointRemoved += Control_SeveralPointRemoved;
+            Control.SeveralPointsClearRequested += Control_SeveralPointsClearRequested;
+            Control.SeveralPointsPlaneFitMethodChanged += Control_SeveralPointsPlaneFitMethodChanged;
+        }
+
         /// <summary>
         /// Returns the control both as the element to host and through the out parameter, so the
         /// caller can keep a typed reference.

@@ -1,4 +1,4 @@
-using WELBETOR.Command;
+using WelbeTor.Command;
 using WELBETOR.Plugins.PointCloud;
 
 namespace WELBETOR.Plugins.PointCloud
@@ -9,8 +9,7 @@ namespace WELBETOR.Plugins.PointCloud
         public PlaneListForm PlaneListForm { get; private set; }
 
         /// <summary>
-        /// Header allows Cancel and Backward but not Commit, so the panel can only be left by
-        /// cancelling or stepping back.
+        /// Header allows OK, which creates the planes, Cancel and Backward.
         /// </summary>
         public PlanesPropertiesWindow(PlanesCommand i_command)
         {
@@ -18,7 +17,7 @@ namespace WELBETOR.Plugins.PointCloud
 
             Caption = Properties.Resources.IDS_Planes_Caption;
             PropertiesHeaderType = HeaderType.Standard;
-            EnableHeaderButton(PropertiesWindowHeaderButton.Commit, false);
+            EnableHeaderButton(PropertiesWindowHeaderButton.OK, true);
             EnableHeaderButton(PropertiesWindowHeaderButton.Cancel, true);
             EnableHeaderButton(PropertiesWindowHeaderButton.Backward, true);
 

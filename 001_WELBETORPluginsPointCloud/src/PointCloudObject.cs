@@ -129,13 +129,13 @@ namespace WELBETOR.Plugins.PointCloud
                 RenderMode Mode = Render?.Mode;
                 Menu modesMenu = menu.AppendSubMenu(Resources.IDS_RenderModes);
 
-                modesMenu.Append((int)_ContextMenuCommand.NoRender, Resources.IDS_NoRender,
+                modesMenu.Append((int)ObjectCommands.NoRender, Resources.IDS_NoRender,
                     true,
                     Mode == null,
                     Plugin);
                 int i = 0, count = Modes.Count;
                 for (; i != count; ++i)
-                    modesMenu.Append((int)_ContextMenuCommand.RenderModes + i, Modes[i].Name,
+                    modesMenu.Append((int)ObjectCommands.RenderMode1 + i, Modes[i].Name,
                         true,
                         Modes[i] == Mode,
                         Plugin);
@@ -143,8 +143,8 @@ namespace WELBETOR.Plugins.PointCloud
                 AppendClippingRegionsContextMenu(menu, Render);
             }
 
-            menu.Append((int)_ContextMenuCommand.ExportPointCloud, Resources.IDS_ExportPointCloud, Plugin);
-            menu.Append((int)_ContextMenuCommand.MetadataInfo, Resources.IDS_pointCloudObject_MetadataInfo, Plugin);
+            menu.Append((int)ObjectCommands.ExportPoints, Resources.IDS_ExportPointCloud, Plugin);
+            menu.Append((int)ObjectCommands.ShowMetadataInfo, Resources.IDS_pointCloudObject_MetadataInfo, Plugin);
 
             return base.GetContextMenu(menu);
         }
@@ -159,10 +159,10 @@ namespace WELBETOR.Plugins.PointCloud
                 // Mode commands occupy a contiguous ID range starting at RenderModes; the offset
                 // from that base is the index into Modes, matching the order used when the menu
                 // was built.
-                if (CommandID >= (int)_ContextMenuCommand.RenderModes &&
-                    CommandID < (int)_ContextMenuCommand.RenderModesEnd)
+                if (CommandID >= (int)ObjectCommands.RenderMode1 &&
+                    CommandID < (int)ObjectCommands.RenderModeN)
                 {
-                    int modeIndex = CommandID - (int)_ContextMenuCommand.RenderModes;
+                    int modeIndex = CommandID - (int)ObjectCommands.RenderMode1;
                     if (modeIndex < 0 || modeIndex >= Modes.Count)
                         return false;
 
@@ -193,7 +193,7 @@ namespace WELBETOR.Plugins.PointCloud
 
                     return true;
                 }
-                else if (CommandID == (int)_ContextMenuCommand.NoRender)
+                else if (CommandID == (int)ObjectCommands.NoRender)
                 {
                     string viewID = Session.GetViewID(view3D);
                     RenderWrapper Render = Renders.Find(render => render.ID == viewID);
@@ -206,24 +206,24 @@ namespace WELBETOR.Plugins.PointCloud
                         Session.RemoveGLRender(view3D, Render);
                     }
                 }
-                else if (CommandID == (int)_ContextMenuCommand.ExportPointCloud)
+                else if (CommandID == (int)ObjectCommands.ExportPoints)
                 {
                     ExportPointCloud();
                     return true;
                 }
-                else if (CommandID == (int)_ContextMenuCommand.MetadataInfo)
+                else if (CommandID == (int)ObjectCommands.ShowMetadataInfo)
                 {
                     ShowMetadataInfo();
                     return true;
                 }
-                else if (CommandID == (int)_ContextMenuCommand.ClippingRegionOff)
+                else if (CommandID == (int)ObjectCommands.NoActiveClippingRegion)
                 {
                     return SetActiveClippingRegion(view3D, null);
                 }
-                else if (CommandID >= (int)_ContextMenuCommand.ClippingRegions &&
-                         CommandID < (int)_ContextMenuCommand.ClippingRegionsEnd)
+                else if (CommandID >= (int)ObjectCommands.ClippingRegion1 &&
+                         CommandID < (int)ObjectCommands.ClippingRegionN)
                 {
-                    int region_index = CommandID - (int)_ContextMenuCommand.ClippingRegions;
+                    int region_index = CommandID - (int)ObjectCommands.ClippingRegion1;
                     string regionName = GetClippingRegionNameByCommandIndex(region_index);
                     if (null == regionName)
                         return false;
@@ -239,7 +239,7 @@ namespace WELBETOR.Plugins.PointCloud
             string activeRegionName = render?.ActiveClippingRegionName;
             Menu regionsMenu = menu.AppendSubMenu(Resources.IDS_ClippingRegions_Menu);
 
-            regionsMenu.Append((int)_ContextMenuCommand.ClippingRegionOff, Resources.IDS_ClippingRegions_TurnOff,
+            regionsMenu.Append((int)ObjectCommands.NoActiveClippingRegion, Resources.IDS_ClippingRegions_TurnOff,
                 true,
                 string.IsNullOrEmpty(activeRegionName),
                 Plugin);
@@ -257,7 +257,7 @@ namespace WELBETOR.Plugins.PointCloud
                 // Menu IDs count only named regions, so unnamed or null regions leave no gaps;
                 // GetClippingRegionNameByCommandIndex must skip exactly the same entries to map an
                 // ID back to a region.
-                regionsMenu.Append((int)_ContextMenuCommand.ClippingRegions + regionItemIndex, region.Name,
+                regionsMenu.Append((int)ObjectCommands.ClippingRegion1 + regionItemIndex, region.Name,
                     true,
                     string.Equals(activeRegionName, region.Name, StringComparison.Ordinal),
                     Plugin);
@@ -344,7 +344,7 @@ namespace WELBETOR.Plugins.PointCloud
         protected override ProxyObject.PropertyChange EditProperties()
         {
             // Create a copy of the data for editing - all changes will be applied to this copy
-            PointCloudObjectData editedData = Data.Clone(deepClone: true);
+            PointCloudObjectData editedData = Data.Clone(shareRendersAndModes: false);
             
             PointCloudPropertiesDialog dlg = new PointCloudPropertiesDialog(editedData);
             dlg.ObjectName = Operation.Name;
@@ -501,7 +501,7 @@ namespace WELBETOR.Plugins.PointCloud
             PointCloudObject ret = base.Clone(OwnerHandle) as PointCloudObject;
             // The deep-cloned data must point at the clone's own render list, not the source's, so
             // renders are never shared between copies.
-            ret.Data = Data.Clone(deepClone: true);
+            ret.Data = Data.Clone(shareRendersAndModes: false);
             ret.Data.Renders = ret.Renders;
             return ret;
         }
@@ -533,7 +533,7 @@ namespace WELBETOR.Plugins.PointCloud
         /// </summary>
         public PointCloudObjectData GetData()
         {
-            PointCloudObjectData cloned = Data.Clone(deepClone: true);
+            PointCloudObjectData cloned = Data.Clone(shareRendersAndModes: false);
             // Renders and Modes are shared by reference instead of cloned, so the copy still
             // refers to this object's live renders.
             cloned.Renders = Renders;

@@ -117,8 +117,8 @@ namespace WELBETOR.Plugins.PointCloud
         /// <summary>
         /// With shareRendersAndModes the clone uses the same Renders, Modes and Views lists as this
         /// object, so changes through either object affect both. Otherwise Views are copied per
-        /// entry and Renders and Modes start empty. The other lists are always rebuilt, and null
-        /// source lists give empty ones.
+        /// entry, Modes into a new list, and Renders start empty. The other lists are always
+        /// rebuilt, and null source lists give empty ones.
         /// </summary>
         public PointCloudObjectData Clone(bool shareRendersAndModes = false)
         {
@@ -157,7 +157,7 @@ namespace WELBETOR.Plugins.PointCloud
             else
             {
                 clone.Renders = new List<RenderWrapper>();
-                clone.Modes = new List<RenderMode>();
+                clone.Modes = Modes != null ? new List<RenderMode>(Modes) : new List<RenderMode>();
                 clone.Views = new List<ViewInfo>();
                 if (Views != null)
                 {

@@ -19,6 +19,9 @@ using WelbeTor.Plugins.PointCloud;
 
 using Microsoft.WindowsAPICodePack.Dialogs;
 
+using Application = WelbeTor.Application;
+using Menu = WelbeTor.Model.Model3D.Menu;
+
 #endregion
 
 namespace WELBETOR.Plugins.PointCloud
@@ -293,7 +296,8 @@ namespace WELBETOR.Plugins.PointCloud
                 case 3: // Autodesk ReCap .rcp
                 case 4: // Riegl .rxp
                 case 5: // Zoller+Fröhlich .ZF / .ZFS
-                    Utils.ConvertPointCloudsToQbitec(args.Document, args.FilePath);
+                    string path = Utils.ConvertPointCloudsToQbitec(args.Document, args.FilePath);
+                    if (!string.IsNullOrWhiteSpace(path)) CreatepointCloudObjectByPath(args.Document, path);
                     break;
             }
         }

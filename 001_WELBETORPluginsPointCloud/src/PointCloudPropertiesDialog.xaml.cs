@@ -19,7 +19,15 @@ namespace WELBETOR.Plugins.PointCloud
     public partial class PointCloudPropertiesDialog : Window
     {
         public string ObjectName { get; set; }
-        public string FolderPath { get; set; }
+        /// <summary>
+        /// The folder or link shown in the path box, so a folder chosen or converted there is read
+        /// back.
+        /// </summary>
+        public string FolderPath
+        {
+            get => FolderPathTextBox.Text;
+            set => FolderPathTextBox.Text = value;
+        }
         public WelbeTor.Model.Document Document { get; set; }
 
         public PointCloudPropertiesDialog()

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using WELBETOR.PointCloud.Lib;
+using WelbeTor.Plugins.PointCloud;
 using Newtonsoft.Json.Linq;
 
 namespace WELBETOR.Plugins.PointCloud

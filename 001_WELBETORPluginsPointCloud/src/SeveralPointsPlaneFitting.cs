@@ -31,9 +31,9 @@ namespace WELBETOR.Plugins.PointCloud
             {
                 case SeveralPointsPlaneFitMethod.CrossProductPairs:
                     return TryFitCrossProductPairs(pts, out origin, out normal, out xAxis, out plane);
-                case SeveralPointsPlaneFitMethod.LeastSquaresPca:
+                case SeveralPointsPlaneFitMethod.LeastSquaresCovarianceEigen:
                 // Both least-squares options run the same eigenvector fit.
-                case SeveralPointsPlaneFitMethod.LeastSquaresGradient:
+                case SeveralPointsPlaneFitMethod.LeastSquaresSvdGramMatrix:
                     return TryFitLeastSquares(pts, out origin, out normal, out xAxis, out plane);
                 default:
                     // Unknown methods fall back to the pairwise cross-product fit.
@@ -83,8 +83,8 @@ namespace WELBETOR.Plugins.PointCloud
                 double ax = a.X - cx;
                 double ay = a.Y - cy;
                 double az = a.Z - cz;
-                // Sign of each pair normal depends on point order, so pairs on opposite sides of
-                // the centroid can cancel and the sum may vanish even for non-collinear points.
+                // Sign of each pair normal depends on point order, so each one is turned to the
+                // side of the sum so far; otherwise pairs on opposite sides of the centroid cancel.
                 for (int j = i + 1; j < pts.Count; j++)
                 {
                     Point3D b = pts[j];
@@ -98,9 +98,10 @@ namespace WELBETOR.Plugins.PointCloud
                     double cNx = ay * vz - az * vy;
                     double cNy = az * vx - ax * vz;
                     double cNz = ax * vy - ay * vx;
-                    sumNx += cNx;
-                    sumNy += cNy;
-                    sumNz += cNz;
+                    double sign = cNx * sumNx + cNy * sumNy + cNz * sumNz < 0 ? -1 : 1;
+                    sumNx += sign * cNx;
+                    sumNy += sign * cNy;
+                    sumNz += sign * cNz;
                 }
             }
 
@@ -197,7 +198,27 @@ namespace WELBETOR.Plugins.PointCloud
             // Example: trace 3 gives reg = max(1e-18, 4e-14) = 4e-14.
             double reg = Math.Max(1e-18, 1e-14 * (Math.Abs(trace) + 1.0));
 
-            double x = 1, y = 0, z = 0;
+            // Starts from the longest cross product of two rows, which lies along the normal for
+            // exactly planar points and close to it otherwise; when all are near zero the points
+            // are collinear or coincident and span no plane.
+            double scale = Math.Max(Math.Max(c00, c11), c22);
+            double x = 0, y = 0, z = 0, best = 0;
+            double[][] rows = { new[] { c00, c01, c02 }, new[] { c01, c11, c12 }, new[] { c02, c12, c22 } };
+            for (int i = 0; i < 3; i++)
+            {
+                double[] a = rows[i], b = rows[(i + 1) % 3];
+                double px = a[1] * b[2] - a[2] * b[1], py = a[2] * b[0] - a[0] * b[2], pz = a[0] * b[1] - a[1] * b[0];
+                double len2 = px * px + py * py + pz * pz;
+                if (len2 > best)
+                {
+                    best = len2;
+                    x = px;
+                    y = py;
+                    z = pz;
+                }
+            }
+            if (best <= 1e-20 * scale * scale * scale * scale)
+                return false;
             // Inverse iteration: each solve amplifies the component along the smallest-eigenvalue
             // eigenvector, so after 40 rounds the vector points along the normal.
             for (int iter = 0; iter < 40; iter++)
@@ -220,15 +241,6 @@ namespace WELBETOR.Plugins.PointCloud
             vx = x;
             vy = y;
             vz = z;
-            double mx = c00 * vx + c01 * vy + c02 * vz;
-            double my = c01 * vx + c11 * vy + c12 * vz;
-            double mz = c02 * vx + c12 * vy + c22 * vz;
-            double rayleigh = vx * mx + vy * my + vz * mz;
-            double scale = Math.Max(Math.Max(c00, c11), c22);
-            // A near-zero Rayleigh quotient means the smallest variance is zero relative to the
-            // spread; this check rejects such input, so exactly coplanar points fail here.
-            if (rayleigh < 1e-20 * (scale + 1e-30))
-                return false;
             return true;
         }
 

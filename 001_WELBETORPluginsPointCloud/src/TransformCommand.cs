@@ -1693,6 +1693,7 @@ namespace WELBETOR.Plugins.PointCloud
             if (restoredData != null)
             {
                 PointCloudObject.Data = restoredData;
+                restoredData.Renders = PointCloudObject.Renders;
 
                 // Restore transformation matrices of renders
                 if (PointCloudObject.Renders != null)

@@ -13,6 +13,12 @@ namespace WELBETOR.Plugins.PointCloud
     {
         public TransformControl Control { get; private set; }
 
+        public TransformForm(WelbeTor.Model.Document document, ExternalOperation initialObject)
+            : base(CreateControl(document, initialObject, out TransformControl control))
+        {
+            Control = control;
+        }
+
         private static UIElement CreateControl(WelbeTor.Model.Document document, ExternalOperation initialObject, out TransformControl control)
         {
             control = new TransformControl();

@@ -6,9 +6,9 @@ using System.Linq;
 using System.Reflection;
 using WelbeTor.Model;
 using WelbeTor.Model.Model3D.Geometry;
-using WELBETOR.PointCloud.Lib;
+using WelbeTor.Plugins.PointCloud;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using static WELBETOR.Plugins.PointCloud.Session;
+using static WelbeTor.Plugins.PointCloud.Session;
 using Icon = WelbeTor.Dialogs.Icon;
 
 namespace WELBETOR.Plugins.PointCloud
