@@ -52,8 +52,7 @@ namespace WelbeTor
             document.AddView(view);
             document.ActiveView = view;
             Application.AddDocument(document);
-            foreach (var plugin in _plugins.ToList())
-                plugin.InvokeNewDocumentCreated(new DocumentEventArgs(document));
+            document.Raise(p => p.InvokeNewDocumentCreated(new DocumentEventArgs(document)), _plugins);
             return document;
         }
 
@@ -65,8 +64,7 @@ namespace WelbeTor
         {
             Document document = DocumentFile.Open(path, _plugins);
             Application.AddDocument(document);
-            foreach (var plugin in _plugins.ToList())
-                plugin.InvokeDocumentOpen(new DocumentEventArgs(document));
+            document.Raise(p => p.InvokeDocumentOpen(new DocumentEventArgs(document)), _plugins);
             document.Raise(p => p.InvokeRestoreDocumentWindows(new DocumentEventArgs(document)));
             return document;
         }

@@ -300,11 +300,21 @@ namespace WelbeTor.Model
                 ActiveView = _views.FirstOrDefault();
         }
 
-        // Raises a host event in every attached plug-in.
-        internal void Raise(Action<Plugin> raise)
+        // Raises a host event in every attached plug-in (or in the given ones). A plug-in that
+        // fails is reported in the diagnostics; it does not stop the host.
+        internal void Raise(Action<Plugin> raise, IEnumerable<Plugin> plugins = null)
         {
-            foreach (var plugin in _plugins.ToList())
-                raise(plugin);
+            foreach (var plugin in (plugins ?? _plugins).ToList())
+            {
+                try
+                {
+                    raise(plugin);
+                }
+                catch (Exception e)
+                {
+                    Diagnostics.Add(new DiagnosticsMessage(DiagnosticsMessageType.Error, $"Plug-in '{plugin.Factory?.Name}' failed: {e.GetType().Name}: {e.Message}"));
+                }
+            }
         }
     }
 }
