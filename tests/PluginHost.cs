@@ -4,6 +4,7 @@ using WELBETOR.Plugins.PointCloud;
 using WelbeTor;
 using WelbeTor.Model;
 using WelbeTor.Model.Model3D;
+using WelbeTor.Plugins.PointCloud;
 using Xunit;
 
 // The host stand-in and the plug-in keep static state (the application, the running commands), so
@@ -59,6 +60,35 @@ namespace PointCloud.Tests
             var pointCloudObject = new PointCloudObject();
             pointCloudObject.Data.Folder = PointCloudObject.ToRelativePath(folder, document.FilePath);
             return new ExternalOperation(pointCloudObject, document, Plugin);
+        }
+
+        /// <summary>
+        /// A render of the object's cloud in the view, made and inserted as the object's own
+        /// AddRenderToView does behind its licence gate (first render mode, no model matrix).
+        /// </summary>
+        public static RenderWrapper AddRender(ExternalOperation operation, View3D view)
+        {
+            var pointCloudObject = (PointCloudObject)operation.ConstObject;
+            RenderWrapper render = Session.Create(PointCloudObject.ToAbsolutePath(pointCloudObject.Data.Folder, view.Document.FilePath));
+            render.Mode = pointCloudObject.Modes[0];
+            render.ID = Session.GetViewID(view);
+            pointCloudObject.Renders.Add(render);
+            Session.InsertGLRender(view, render);
+            return render;
+        }
+
+        /// <summary>
+        /// The view pixel (y down) where a world point (metres) is drawn, through the view's
+        /// viewport and view-projection as the render reports them.
+        /// </summary>
+        public static (int X, int Y) PixelOf(RenderWrapper render, View3D view, double x, double y, double z)
+        {
+            Viewport viewport = null;
+            Matrix4f m = default(Matrix4f);
+            Assert.True(render.TryGetScreenClippingContext(view, ref viewport, ref m));
+            double clipX = m.M11 * x + m.M12 * y + m.M13 * z + m.M14;
+            double clipY = m.M21 * x + m.M22 * y + m.M23 * z + m.M24;
+            return ((int)Math.Round((clipX + 1) / 2 * viewport.Width), (int)Math.Round((1 - clipY) / 2 * viewport.Height));
         }
 
         public void Dispose()

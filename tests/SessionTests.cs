@@ -80,16 +80,8 @@ namespace PointCloud.Tests
             View3D view = (View3D)Host.NewDocument().ActiveView;
             RenderWrapper render = Session.Create(MakeFolder(), Shift);
             Session.InsertGLRender(view, render);
-            Viewport viewport = null;
-            Matrix4f m = default(Matrix4f);
-            Assert.True(render.TryGetScreenClippingContext(view, ref viewport, ref m));
-
-            // The shifted last point through the view-projection, then to pixels (y down).
-            float x = 11, y = 22, z = 33;
-            float clipX = m.M11 * x + m.M12 * y + m.M13 * z + m.M14;
-            float clipY = m.M21 * x + m.M22 * y + m.M23 * z + m.M24;
-            int pixelX = (int)Math.Round((clipX + 1) / 2 * viewport.Width);
-            int pixelY = (int)Math.Round((1 - clipY) / 2 * viewport.Height);
+            // The shifted last point.
+            (int pixelX, int pixelY) = PluginHost.PixelOf(render, view, 11, 22, 33);
 
             AssertPoint(11, 22, 33, render.PickPoint(pixelX, pixelY, 2));
             Assert.True(render.PickPointWithDistance(pixelX, pixelY, 2, out Point3D hit) > 0);
