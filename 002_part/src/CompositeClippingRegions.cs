@@ -14,18 +14,13 @@ namespace WelbeTor.Plugins.PointCloud
     }
 
     /// <summary>
-    /// Keeps the points inside any of its regions.
+    /// A region made of child regions; the array is copied on every assignment.
     /// </summary>
-    public class UnionClippingRegion : ClippingRegion
+    public abstract class CompositeClippingRegion : ClippingRegion
     {
         private ClippingRegion[] regions;
 
-        public UnionClippingRegion()
-            : this(new ClippingRegion[0])
-        {
-        }
-
-        public UnionClippingRegion(ClippingRegion[] regions)
+        protected CompositeClippingRegion(ClippingRegion[] regions)
         {
             Regions = regions;
         }
@@ -38,36 +33,42 @@ namespace WelbeTor.Plugins.PointCloud
 
         public void AddRegion(ClippingRegion region)
         {
-            Regions = Module1.AppendClippingRegion(regions, region);
+            ClippingRegion[] grown = new ClippingRegion[regions.Length + 1];
+            regions.CopyTo(grown, 0);
+            grown[regions.Length] = region;
+            Regions = grown;
+        }
+    }
+
+    /// <summary>
+    /// Keeps the points inside any of its regions.
+    /// </summary>
+    public class UnionClippingRegion : CompositeClippingRegion
+    {
+        public UnionClippingRegion()
+            : base(new ClippingRegion[0])
+        {
+        }
+
+        public UnionClippingRegion(ClippingRegion[] regions)
+            : base(regions)
+        {
         }
     }
 
     /// <summary>
     /// Keeps the points inside all of its regions.
     /// </summary>
-    public class IntersectionClippingRegion : ClippingRegion
+    public class IntersectionClippingRegion : CompositeClippingRegion
     {
-        private ClippingRegion[] regions;
-
         public IntersectionClippingRegion()
-            : this(new ClippingRegion[0])
+            : base(new ClippingRegion[0])
         {
         }
 
         public IntersectionClippingRegion(ClippingRegion[] regions)
+            : base(regions)
         {
-            Regions = regions;
-        }
-
-        public ClippingRegion[] Regions
-        {
-            get => regions;
-            set => regions = Module1.CopyClippingRegions(value);
-        }
-
-        public void AddRegion(ClippingRegion region)
-        {
-            Regions = Module1.AppendClippingRegion(regions, region);
         }
     }
 }

@@ -1,5 +1,3 @@
-using WelbeTor.Plugins.PointCloud;
-
 internal unsafe partial class Module1
 {
     /// <summary>
@@ -30,16 +28,5 @@ internal unsafe partial class Module1
                 }
             }
         }
-    }
-
-    /// <summary>
-    /// Returns a new array with the region added at the end.
-    /// </summary>
-    internal static ClippingRegion[] AppendClippingRegion(ClippingRegion[] regions, ClippingRegion region)
-    {
-        ClippingRegion[] grown = new ClippingRegion[regions.Length + 1];
-        regions.CopyTo(grown, 0);
-        grown[regions.Length] = region;
-        return grown;
     }
 }
