@@ -461,13 +461,13 @@ namespace WELBETOR.Plugins.PointCloud
             };
             // Each plane gets its own Data page, centred on the origin and sized like the existing
             // data page.
-            double halfX = Constants.DefaultPlaneHalfSize;
-            double halfY = Constants.DefaultPlaneHalfSize;
-            TryGetDocumentPageHalfSizes(out halfX, out halfY);
             var page = new Page(Document);
             page.Name = string.Format(Properties.Resources.IDS_Plane_PageNameFormat, planeIndex);
             page.PageType = PageType.Data;
 
+            double halfX = Constants.DefaultPlaneHalfSize;
+            double halfY = Constants.DefaultPlaneHalfSize;
+            TryGetDocumentPageHalfSizes(out halfX, out halfY);
             page.Left = -halfX;
             page.Right = halfX;
             page.Bottom = -halfY;
