@@ -160,10 +160,11 @@ namespace WelbeTor.Model
         public override ObjectType GroupType => ObjectType.Page;
         public string Name { get; set; }
         public PageType PageType { get; set; }
-        public double? Left { get; set; }
-        public double? Right { get; set; }
-        public double? Top { get; set; }
-        public double? Bottom { get; set; }
+        // A new page has no extent yet: its bounds read as zero.
+        public double? Left { get; set; } = 0;
+        public double? Right { get; set; } = 0;
+        public double? Top { get; set; } = 0;
+        public double? Bottom { get; set; } = 0;
         public double? Scale { get; set; } = 1.0;
         public Rectangle Rectangle => new Rectangle(Left ?? 0, Bottom ?? 0, Right ?? 0, Top ?? 0);
 
