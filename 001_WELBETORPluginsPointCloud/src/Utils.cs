@@ -239,7 +239,10 @@ namespace WELBETOR.Plugins.PointCloud
                 if (!IsDirectoryEmpty(outputFolderPath))
                 {
                     AlertUtils.ShowError(targetDoc, string.Format(Properties.Resources.IDS_Error_SelectedFolderNotEmptyFormat, outputFolderPath));
-                    Directory.Delete(temporaryFolder);
+                    // The placeholder is removed only when another folder was chosen; chosen, it
+                    // is the folder found not empty.
+                    if (string.Compare(outputFolderPath, temporaryFolder, true) != 0)
+                        Directory.Delete(temporaryFolder);
                     return null;
                 }
 
@@ -274,6 +277,9 @@ namespace WELBETOR.Plugins.PointCloud
                 else
                 {
                     AlertUtils.ShowError(targetDoc, convertResult);
+                    // The working folders, and the chosen folder if nothing else is in it, are
+                    // removed so a failed conversion leaves no empty folder.
+                    RemoveEmptySubfolders(outputFolderPath);
                     return null;
                 }
             }
