@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using WELBETOR.Plugins.PointCloud;
+using WELBETOR.Plugins.PointCloud.Properties;
+using WelbeTor;
+using WelbeTor.Model;
+using WelbeTor.Model.Model3D;
+using Xunit;
+using Forms = System.Windows.Forms;
+
+namespace PointCloud.Tests
+{
+    /// <summary>
+    /// Point-cloud sources behind the licence gate: Convert, import, Open, Link, the object's
+    /// source path and its relative form.
+    /// </summary>
+    public class SourcesTests
+    {
+        private static readonly string[] Points = { "0 0 0 255 0 0 2", "1 0 0 0 255 0 2", "0 2 1 0 0 255 6" };
+
+        /// <summary>
+        /// Answers the modal WinForms dialogs the code shows next, in order (then cancels any
+        /// other): a timer on the test's thread ticks inside each dialog's modal loop.
+        /// </summary>
+        private static IDisposable AnswerDialogs(params Action<Forms.Form>[] answers)
+        {
+            int next = 0;
+            Forms.Form answered = null;
+            var timer = new Forms.Timer { Interval = 50 };
+            timer.Tick += (sender, args) =>
+            {
+                Forms.Form dialog = Forms.Application.OpenForms.Cast<Forms.Form>().FirstOrDefault(f => f.Modal && f != answered);
+                if (dialog == null)
+                    return;
+                answered = dialog;
+                (next < answers.Length ? answers[next++] : Cancel)(dialog);
+            };
+            timer.Start();
+            return timer;
+        }
+
+        /// <summary>OK, after typing the text into the dialog's focused box (the file name).</summary>
+        private static Action<Forms.Form> Ok(string text = null, Action first = null) => dialog =>
+        {
+            first?.Invoke();
+            if (text != null)
+                dialog.ActiveControl.Text = text;
+            dialog.AcceptButton.PerformClick();
+        };
+
+        private static readonly Action<Forms.Form> Cancel = dialog => dialog.CancelButton.PerformClick();
+
+        /// <summary>Runs a registered command's delegate, as OnCommand does behind the gate.</summary>
+        private static void RunCommand(PointCloudPlugin plugin, Document document, Commands id)
+        {
+            var infos = (Dictionary<Commands, CommandInfo>)typeof(PointCloudPlugin)
+                .GetField("_commandInfos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+            infos[id].Command(document, infos[id]);
+        }
+
+        private static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            MethodInfo method = type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            try
+            {
+                return method.Invoke(target is Type ? null : target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        private static List<ExternalOperation> Clouds(Document document) => Document3D.GetExternalOperations(document).ToList();
+
+        private static string Scan(PluginHost host, string name)
+        {
+            string file = Path.Combine(Directory.CreateDirectory(Path.Combine(host.Folder, "scans")).FullName, name);
+            File.WriteAllLines(file, Points);
+            return file;
+        }
+
+        [Fact]
+        public void ConvertTurnsAPlainPointsFileIntoAFolderAndAnObjectNamedFromItsMetadata()
+        {
+            using (var host = new PluginHost())
+            {
+                Document document = host.NewSavedDocument();
+                string scan = Scan(host, "hall.txt");
+
+                using (AnswerDialogs(Ok(scan), Ok()))
+                    RunCommand(host.Plugin, document, Commands.Convert);
+
+                ExternalOperation operation = Assert.Single(Clouds(document));
+                Assert.Equal("hall", operation.Name);
+                Assert.Equal("hall", ((PointCloudObject)operation.ConstObject).Data.Folder);
+                string folder = Path.Combine(host.Folder, "hall");
+                Assert.Equal(new[] { "metadata.json", "points.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
+                Assert.Empty(Directory.GetDirectories(folder));
+                Assert.Equal(new[] { Resources.IDS_CreatePointCloudObject }, document.Transactions);
+                Assert.Empty(document.Diagnostics);
+            }
+        }
+
+        [Theory]
+        [InlineData("not empty")]
+        [InlineData("cancelled")]
+        [InlineData("failed")]
+        public void ConvertRefusedLeavesNoObjectAndNoEmptyFolder(string refusal)
+        {
+            using (var host = new PluginHost())
+            {
+                Document document = host.NewSavedDocument();
+                string scan = Scan(host, refusal == "failed" ? "hall.e57" : "hall.txt");
+                string proposed = Path.Combine(host.Folder, "hall");
+                string own = Path.Combine(proposed, "own.txt");
+
+                Action<Forms.Form> picker = refusal == "cancelled" ? Cancel
+                    : refusal == "not empty" ? Ok(first: () => File.WriteAllText(own, "the user's"))
+                    : Ok();
+                using (AnswerDialogs(Ok(scan), picker))
+                    RunCommand(host.Plugin, document, Commands.Convert);
+
+                Assert.Empty(Clouds(document));
+                Assert.Empty(document.Transactions);
+                if (refusal == "not empty")
+                {
+                    Assert.Equal(new[] { own }, Directory.GetFileSystemEntries(proposed));
+                    Assert.Equal(string.Format(Resources.IDS_Error_SelectedFolderNotEmptyFormat, proposed), Assert.Single(document.Diagnostics).Text);
+                }
+                else
+                {
+                    Assert.False(Directory.Exists(proposed));
+                    if (refusal == "failed")
+                        Assert.Contains("hall.e57", Assert.Single(document.Diagnostics).Text);
+                    else
+                        Assert.Empty(document.Diagnostics);
+                }
+            }
+        }
+
+        [Fact]
+        public void ImportOffersTheFiveFiltersAndMakesAnObjectOfTheConvertedFile()
+        {
+            using (var host = new PluginHost())
+            {
+                Document document = host.NewSavedDocument();
+                Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Host.ShowImportDialog(document).Select(f => f.Id));
+
+                using (AnswerDialogs(Ok()))
+                    Host.ImportFile(document, Scan(host, "hall.txt"), 2);
+
+                ExternalOperation operation = Assert.Single(Clouds(document));
+                Assert.Equal("hall", operation.Name);
+                Assert.Equal("hall", ((PointCloudObject)operation.ConstObject).Data.Folder);
+            }
+        }
+
+        [Fact]
+        public void OpenRefusesAFolderWithoutAPointCloudAndAnUnsavedDrawing()
+        {
+            using (var host = new PluginHost())
+            {
+                Document document = host.NewSavedDocument();
+                Call(host.Plugin, "CreatepointCloudObjectByPath", document, Directory.CreateDirectory(Path.Combine(host.Folder, "empty")).FullName);
+
+                Assert.Empty(Clouds(document));
+                Assert.Empty(document.Transactions);
+                Assert.Equal(Resources.IDS_Error_FolderNoPointCloud, Assert.Single(document.Diagnostics).Text);
+
+                Document unsaved = Host.NewDocument();
+                Assert.False((bool)Call(typeof(PointCloudPlugin), "PromptFileSave", unsaved));
+                Assert.Equal(Resources.IDS_SaveFileMsg, Assert.Single(unsaved.Diagnostics).Text);
+            }
+        }
+
+        [Fact]
+        public void LinkToACloudServedHereBecomesAnObjectAndAnUnservedOneIsRefused()
+        {
+            using (var host = new PluginHost())
+            {
+                string cloud = host.MakeCloud("hall", Points);
+                var port = new TcpListener(IPAddress.Loopback, 0);
+                port.Start();
+                string prefix = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+                port.Stop();
+                var listener = new HttpListener();
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        string file = Path.Combine(host.Folder, context.Request.Url.AbsolutePath.TrimStart('/'));
+                        if (!File.Exists(file))
+                            context.Response.StatusCode = 404;
+                        else if (context.Request.HttpMethod != "HEAD")
+                            context.Response.OutputStream.Write(File.ReadAllBytes(file), 0, (int)new FileInfo(file).Length);
+                        context.Response.Close();
+                    }
+                });
+                try
+                {
+                    Document document = host.NewSavedDocument();
+                    var link = new Uri(prefix + "hall/");
+                    Call(host.Plugin, "CreatepointCloudObjectByUri", document, link);
+                    Call(host.Plugin, "CreatepointCloudObjectByUri", document, new Uri(prefix + "nothing/"));
+
+                    var pointCloudObject = (PointCloudObject)Assert.Single(Clouds(document)).ConstObject;
+                    Assert.Equal(link, pointCloudObject.Data.Link);
+                    Assert.Null(pointCloudObject.Data.Folder);
+                    Assert.Equal(Resources.IDS_Error_LocationNotAccessible, Assert.Single(document.Diagnostics).Text);
+                }
+                finally
+                {
+                    listener.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void ApplyPathTellsFoldersFromWebLinksAndKeepsThemExclusive()
+        {
+            using (var host = new PluginHost())
+            {
+                Document document = host.NewSavedDocument();
+                string folder = host.MakeCloud("hall", Points);
+                ExternalOperation operation = host.AddCloud(document, folder);
+                var pointCloudObject = (PointCloudObject)operation.ConstObject;
+
+                Assert.False((bool)Call(pointCloudObject, "ApplyPath", folder, document));
+                Assert.False((bool)Call(pointCloudObject, "ApplyPath", "  ", document));
+                Assert.True((bool)Call(pointCloudObject, "ApplyPath", "https://cloud.test/hall/", document));
+                Assert.Equal(new Uri("https://cloud.test/hall/"), pointCloudObject.Data.Link);
+                Assert.Null(pointCloudObject.Data.Folder);
+                Assert.Equal(new[] { "PointCloudURL" }, Host.GetPropList(operation).Items.Select(p => p.Key));
+                Assert.False((bool)Call(pointCloudObject, "ApplyPath", "https://cloud.test/hall/", document));
+
+                Assert.True((bool)Call(pointCloudObject, "ApplyPath", "ftp://cloud.test/hall", document));
+                Assert.Equal("ftp://cloud.test/hall", pointCloudObject.Data.Folder);
+                Assert.Null(pointCloudObject.Data.Link);
+                Assert.True((bool)Call(pointCloudObject, "ApplyPath", folder, document));
+                Assert.Equal("hall", Host.GetTextProp(operation, "PointCloudFolder"));
+                Assert.Equal(new[] { "PointCloudFolder" }, Host.GetPropList(operation).Items.Select(p => p.Key));
+            }
+        }
+
+        [Fact]
+        public void RelativePathsRoundTripAndFallBackToTheGivenPath()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "drawings");
+            string drawing = Path.Combine(root, "a", "b", "site", "drawing.wbt");
+            string sub = Path.Combine(root, "a", "b", "site", "clouds", "hall");
+            string sibling = Path.Combine(root, "a", "b", "other", "hall");
+            string far = Path.Combine(root, "hall");
+
+            Assert.Equal(Path.Combine("clouds", "hall"), PointCloudObject.ToRelativePath(sub, drawing));
+            Assert.Equal(Path.Combine("..", "other", "hall"), PointCloudObject.ToRelativePath(sibling, drawing));
+            Assert.Equal(sub, PointCloudObject.ToAbsolutePath(PointCloudObject.ToRelativePath(sub, drawing), drawing));
+            Assert.Equal(sibling, PointCloudObject.ToAbsolutePath(PointCloudObject.ToRelativePath(sibling, drawing), drawing));
+
+            Assert.Equal(far, PointCloudObject.ToRelativePath(far, drawing));
+            Assert.Equal(sub, PointCloudObject.ToRelativePath(sub, null));
+            Assert.Equal("not a path", PointCloudObject.ToRelativePath("not a path", drawing));
+            Assert.Equal(far, PointCloudObject.ToAbsolutePath(far, drawing));
+            Assert.Equal("hall", PointCloudObject.ToAbsolutePath("hall", null));
+        }
+    }
+}
