@@ -70,12 +70,14 @@ namespace WELBETOR.Plugins.PointCloud
             // The manipulator is disposed before restoring so it no longer acts on regions that
             // are about to be replaced.
             DeactivateManipulator();
+            // Cleared before restoring, so the restored regions reach the renders instead of the
+            // panel's preview.
+            if (ReferenceEquals(_activeInstance, this))
+                _activeInstance = null;
             // Leaving by any path other than OK counts as cancel; OnCancel restoring first means a
             // second restore here just reapplies the same snapshot.
             if (!_changesCommitted)
                 RestoreOriginalClippingRegions();
-            if (ReferenceEquals(_activeInstance, this))
-                _activeInstance = null;
             base.OnExit(e);
         }
 
