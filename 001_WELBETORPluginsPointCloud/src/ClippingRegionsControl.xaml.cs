@@ -585,7 +585,7 @@ namespace WELBETOR.Plugins.PointCloud
             SelectNamedRegion(item);
             // Список ACTIVE регионов должен включать новый именной регион
             // до того, как пользователь переключит ACTIVE на него.
-            LoadActiveRegionComboBox(selectCurrentViewActiveRegion: false);
+            LoadActiveRegionComboBox(selectCurrentViewActiveRegion: true);
             ApplyPreview();
             UpdateButtonsState();
         }
@@ -714,7 +714,7 @@ namespace WELBETOR.Plugins.PointCloud
             var activeName = GetCurrentViewActiveRegionName();
 
             SelectNamedRegion(selection);
-            LoadActiveRegionComboBox(selectCurrentViewActiveRegion: false);
+            LoadActiveRegionComboBox(selectCurrentViewActiveRegion: true);
 
             // Если удалённая область была активной в виде, ACTIVE выключается.
             if (!string.IsNullOrEmpty(removedName) &&
