@@ -78,6 +78,23 @@ namespace PointCloud.Tests
         }
 
         /// <summary>
+        /// A new saved document whose active 3D view shows a render of a new cloud of the points.
+        /// </summary>
+        public (Document Document, ExternalOperation Operation, PointCloudObject PointCloud, RenderWrapper Render) NewCloudInView(params string[] points)
+        {
+            Document document = NewSavedDocument();
+            ExternalOperation operation = AddCloud(document, MakeCloud("cloud", points));
+            return (document, operation, (PointCloudObject)operation.ConstObject, AddRender(operation, (View3D)document.ActiveView));
+        }
+
+        /// <summary>The lines of the points a render draws, as it exports them (none: empty).</summary>
+        public string[] VisiblePoints(RenderWrapper render)
+        {
+            string file = Path.Combine(Folder, "visible.txt");
+            return render.ExportPointsToFile(file) ? File.ReadAllLines(file) : new string[0];
+        }
+
+        /// <summary>
         /// The view pixel (y down) where a world point (metres) is drawn, through the view's
         /// viewport and view-projection as the render reports them.
         /// </summary>
