@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using WELBETOR.Plugins.PointCloud;
 using WelbeTor;
 using WelbeTor.Model;
@@ -39,6 +42,13 @@ namespace PointCloud.Tests
             Document document = Host.NewDocument();
             Host.SaveDocument(document, Path.Combine(Folder, name));
             return document;
+        }
+
+        /// <summary>A saved document whose 3D view is active, with a second 3D view.</summary>
+        public (Document Document, View3D Active, View3D Other) NewSavedDocumentWithTwoViews()
+        {
+            Document document = NewSavedDocument();
+            return (document, (View3D)document.ActiveView, Host.CreateView3D(document));
         }
 
         /// <summary>A point-cloud folder with the given points lines ("x y z [r g b [class]]").</summary>
@@ -89,6 +99,32 @@ namespace PointCloud.Tests
             double clipX = m.M11 * x + m.M12 * y + m.M13 * z + m.M14;
             double clipY = m.M21 * x + m.M22 * y + m.M23 * z + m.M24;
             return ((int)Math.Round((clipX + 1) / 2 * viewport.Width), (int)Math.Round((1 - clipY) / 2 * viewport.Height));
+        }
+
+        /// <summary>
+        /// Calls a member of the plug-in that the host reaches only through its licence gate or a
+        /// protected handler; an exception of the member comes out as itself.
+        /// </summary>
+        public static object Call(object target, string method, params object[] args)
+        {
+            MethodInfo member = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .Single(m => m.Name == method && m.GetParameters().Length == args.Length);
+            try
+            {
+                return member.Invoke(target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        /// <summary>The points the render keeps (not cut away), as the engine exports them.</summary>
+        public string[] VisiblePoints(RenderWrapper render)
+        {
+            string file = Path.Combine(Folder, Guid.NewGuid().ToString("N") + ".txt");
+            return render.ExportPointsToFile(file) ? File.ReadAllLines(file) : new string[0];
         }
 
         public void Dispose()
