@@ -680,9 +680,9 @@ namespace WELBETOR.Plugins.PointCloud
         protected override void ObjectChangedEventHandler(ObjectEventArgs args)
         {
             base.ObjectChangedEventHandler(args);
-            // A changed section regenerates the document, and the regenerate handler refreshes
-            // renders. If regeneration throws, the renders are refreshed directly instead.
-            if (args.Object is Section3D section3D)
+            // A changed section or workplane regenerates the document, and the regenerate handler
+            // refreshes renders. If regeneration throws, the renders are refreshed directly instead.
+            if (args.Object is Section3D or Workplane)
             {
                 try
                 {
@@ -704,11 +704,11 @@ namespace WELBETOR.Plugins.PointCloud
 
         protected override void DeletingObjectEventHandler(ObjectEventArgs args)
         {
-            // The deleted section is removed from every render in every view, not just the active
-            // one, so no render keeps an id that no longer exists.
-            if (args.Object is Section3D section3D)
+            // The deleted section or workplane is removed from every render in every view, not just
+            // the active one, so no render keeps an id that no longer exists.
+            if (args.Object is Section3D or Workplane)
             {
-                var id = (uint)section3D.ObjectId;
+                var id = (uint)args.Object.ObjectId;
                 foreach (var operation in Document3D.GetExternalOperations(args.Document))
                 {
                     if (operation.ConstObject is PointCloudObject pointCloudObject)
