@@ -137,13 +137,6 @@ namespace PointCloud.Tests
             }
         }
 
-        /// <summary>The points the render keeps (not cut away), as the engine exports them.</summary>
-        public string[] VisiblePoints(RenderWrapper render)
-        {
-            string file = Path.Combine(Folder, Guid.NewGuid().ToString("N") + ".txt");
-            return render.ExportPointsToFile(file) ? File.ReadAllLines(file) : new string[0];
-        }
-
         public void Dispose()
         {
             Host.Exit();
