@@ -687,13 +687,11 @@ namespace WELBETOR.Plugins.PointCloud
                 Point3D referencePosition = render.GetReferencePosition();
                 if (referencePosition != null)
                 {
-                    // X, Y and Z take the rows of dsMatrix, which hold the component of each
-                    // target axis along one world axis. The reference position is added component
-                    // by component along them.
-                    Matrix transposed = dsMatrix.Transpose();
-                    Direction X = new Direction(transposed[0, 0], transposed[1, 0], transposed[2, 0]);
-                    Direction Y = new Direction(transposed[0, 1], transposed[1, 1], transposed[2, 1]);
-                    Direction Z = new Direction(transposed[0, 2], transposed[1, 2], transposed[2, 2]);
+                    // X, Y and Z are the target axes, the columns of dsMatrix. The reference
+                    // position is added component by component along them.
+                    Direction X = new Direction(dsMatrix[0, 0], dsMatrix[1, 0], dsMatrix[2, 0]);
+                    Direction Y = new Direction(dsMatrix[0, 1], dsMatrix[1, 1], dsMatrix[2, 1]);
+                    Direction Z = new Direction(dsMatrix[0, 2], dsMatrix[1, 2], dsMatrix[2, 2]);
                     X = Utils.NormalizeDirection(X);
                     Y = Utils.NormalizeDirection(Y);
                     Z = Utils.NormalizeDirection(Z);
@@ -711,10 +709,8 @@ namespace WELBETOR.Plugins.PointCloud
             {
                 if (step.Type == TransformationType.Rotation)
                 {
-                    // The angle is negated before the matrix is built, so the sign of a stored
-                    // Rotation value and the direction the cloud turns are tied to this line.
-                    // Changing it would alter every saved rotation.
-                    Matrix rtMatrix = CreateRotationMatrix(step.Axis, -step.Value);
+                    // A positive value turns the frame counter-clockwise about the axis.
+                    Matrix rtMatrix = CreateRotationMatrix(step.Axis, step.Value);
                     dsMatrix = dsMatrix.Multiply(rtMatrix);
                     // Target axes are refreshed after each rotation, so a later rotation or the
                     // final matrix sees the turned frame.
@@ -727,18 +723,17 @@ namespace WELBETOR.Plugins.PointCloud
                     // Translation values are scaled by the document's linear unit coefficient. For
                     // example, a step of 2 with a factor of 1000 moves 2000 base units.
                     double dist = step.Value * factor;
-                    Matrix rtMatrix = dsMatrix.Transpose();
                     Direction X;
                     switch (step.Axis)
                     {
                         case TransformationAxis.X:
-                            X = new Direction(rtMatrix[0, 0], rtMatrix[1, 0], rtMatrix[2, 0]);
+                            X = new Direction(dsMatrix[0, 0], dsMatrix[1, 0], dsMatrix[2, 0]);
                             break;
                         case TransformationAxis.Y:
-                            X = new Direction(rtMatrix[0, 1], rtMatrix[1, 1], rtMatrix[2, 1]);
+                            X = new Direction(dsMatrix[0, 1], dsMatrix[1, 1], dsMatrix[2, 1]);
                             break;
                         case TransformationAxis.Z:
-                            X = new Direction(rtMatrix[0, 2], rtMatrix[1, 2], rtMatrix[2, 2]);
+                            X = new Direction(dsMatrix[0, 2], dsMatrix[1, 2], dsMatrix[2, 2]);
                             break;
                         // A translation on an unknown axis is skipped without moving the point.
                         default:
@@ -755,19 +750,17 @@ namespace WELBETOR.Plugins.PointCloud
             outYAxis = targetYAxis;
             outZAxis = targetZAxis;
 
-            Matrix matrix = new Matrix(3, 3);
-            // Entry [r, c] is the dot product of source axis c with target axis r. For orthonormal
-            // frames this rotates source-frame coordinates into the target frame. With identical
-            // frames it is the identity.
-            matrix[0, 0] = (BaseDirection)inXAxis * (BaseDirection)outXAxis;
-            matrix[1, 0] = (BaseDirection)inXAxis * (BaseDirection)outYAxis;
-            matrix[2, 0] = (BaseDirection)inXAxis * (BaseDirection)outZAxis;
-            matrix[0, 1] = (BaseDirection)inYAxis * (BaseDirection)outXAxis;
-            matrix[1, 1] = (BaseDirection)inYAxis * (BaseDirection)outYAxis;
-            matrix[2, 1] = (BaseDirection)inYAxis * (BaseDirection)outZAxis;
-            matrix[0, 2] = (BaseDirection)inZAxis * (BaseDirection)outXAxis;
-            matrix[1, 2] = (BaseDirection)inZAxis * (BaseDirection)outYAxis;
-            matrix[2, 2] = (BaseDirection)inZAxis * (BaseDirection)outZAxis;
+            // The target axes as columns times the source axes as rows: each source axis is turned
+            // onto the target axis of the same name. With identical frames it is the identity.
+            Matrix matrix = new Matrix(new double[,] {
+                { outXAxis.X, outYAxis.X, outZAxis.X },
+                { outXAxis.Y, outYAxis.Y, outZAxis.Y },
+                { outXAxis.Z, outYAxis.Z, outZAxis.Z }
+            }).Multiply(new Matrix(new double[,] {
+                { inXAxis.X, inXAxis.Y, inXAxis.Z },
+                { inYAxis.X, inYAxis.Y, inYAxis.Z },
+                { inZAxis.X, inZAxis.Y, inZAxis.Z }
+            }));
             Matrix inverseMatrix = matrix;
             // The translation is chosen so the source origin lands on outOrigin. With identity
             // axes, inOrigin (10, 0, 0) and outOrigin (0, 0, 0), prMatrix is (10, 0, 0) and
