@@ -3,8 +3,8 @@ using WelbeTor.Command;
 namespace WELBETOR.Plugins.PointCloud
 {
     /// <summary>
-    /// Side panel for a TransformCommand: a transform form followed by an options form, with OK
-    /// disabled and Cancel and Help enabled.
+    /// Side panel for a TransformCommand: a transform form followed by an options form, with OK,
+    /// Cancel and Help enabled.
     /// </summary>
     internal class TransformPropertiesWindow : PropertiesWindow
     {
