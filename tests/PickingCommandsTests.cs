@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using WELBETOR.Plugins.PointCloud;
 using WelbeTor;
 using WelbeTor.Command;
@@ -44,10 +42,8 @@ namespace PointCloud.Tests
         /// <summary>The registered command delegate, as OnCommand calls it past the gate.</summary>
         private PluginCommand Start(Commands id)
         {
-            var infos = (IDictionary)typeof(PointCloudPlugin).GetField("_commandInfos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_host.Plugin);
-            var info = (CommandInfo)infos[id];
             // OnInitialize builds the WPF panel, which throws under Mono after Run has started it.
-            Record.Exception(() => info.Command(_document, info));
+            Record.Exception(() => _host.RunCommand(_document, id));
             Assert.True(_document.RunningCommand.IsRunning);
             return _document.RunningCommand;
         }
@@ -128,8 +124,8 @@ namespace PointCloud.Tests
             {
                 var command = (PlanesCommand)Start(Commands.CreatePlanes);
                 // What the panel's check box and method list send through PlaneListForm.
-                Invoke(command, "PlaneListForm_SeveralPointsModeChanged", new SeveralPointsModeChangedEventArgs { AtSeveralPoints = true });
-                Invoke(command, "PlaneListForm_SeveralPointsPlaneFitMethodChanged",
+                PluginHost.Call(command, "PlaneListForm_SeveralPointsModeChanged", null, new SeveralPointsModeChangedEventArgs { AtSeveralPoints = true });
+                PluginHost.Call(command, "PlaneListForm_SeveralPointsPlaneFitMethodChanged", null,
                     new SeveralPointsPlaneFitMethodEventArgs { Method = SeveralPointsPlaneFitMethod.LeastSquaresCovarianceEigen });
                 Assert.True(CreatePlanesPreferences.LoadAtSeveralPointsMode());
                 Assert.Equal(SeveralPointsPlaneFitMethod.LeastSquaresCovarianceEigen, CreatePlanesPreferences.LoadSeveralPointsPlaneFitMethod());
@@ -191,11 +187,6 @@ namespace PointCloud.Tests
             AssertPoint(expected, n, tolerance);
             AssertPoint(new[] { points.Average(p => p.X), points.Average(p => p.Y), points.Average(p => p.Z) }, origin, 1e-9);
             Assert.NotNull(plane);
-        }
-
-        private static void Invoke(PlanesCommand command, string handler, EventArgs args)
-        {
-            typeof(PlanesCommand).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(command, new object[] { null, args });
         }
 
         private static Point3D P(double x, double y, double z) => new Point3D(x, y, z);

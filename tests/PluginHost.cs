@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -120,21 +121,34 @@ namespace PointCloud.Tests
 
         /// <summary>
         /// Calls a member of the plug-in that the host reaches only through its licence gate or a
-        /// protected handler; an exception of the member comes out as itself.
+        /// protected handler (a static one when target is a Type); an exception of the member
+        /// comes out as itself.
         /// </summary>
         public static object Call(object target, string method, params object[] args)
         {
-            MethodInfo member = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            Type type = target as Type ?? target.GetType();
+            MethodInfo member = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .Single(m => m.Name == method && m.GetParameters().Length == args.Length);
             try
             {
-                return member.Invoke(target, args);
+                return member.Invoke(target is Type ? null : target, args);
             }
             catch (TargetInvocationException e)
             {
                 ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Runs a registered command's delegate as OnCommand does behind the licence gate; an
+        /// exception of the command comes out as itself.
+        /// </summary>
+        public void RunCommand(Document document, Commands id)
+        {
+            var infos = (Dictionary<Commands, CommandInfo>)typeof(PointCloudPlugin)
+                .GetField("_commandInfos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin);
+            infos[id].Command(document, infos[id]);
         }
 
         public void Dispose()

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading.Tasks;
 using WELBETOR.Plugins.PointCloud;
 using WELBETOR.Plugins.PointCloud.Properties;
@@ -56,28 +55,6 @@ namespace PointCloud.Tests
 
         private static readonly Action<Forms.Form> Cancel = dialog => dialog.CancelButton.PerformClick();
 
-        /// <summary>Runs a registered command's delegate, as OnCommand does behind the gate.</summary>
-        private static void RunCommand(PointCloudPlugin plugin, Document document, Commands id)
-        {
-            var infos = (Dictionary<Commands, CommandInfo>)typeof(PointCloudPlugin)
-                .GetField("_commandInfos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
-            infos[id].Command(document, infos[id]);
-        }
-
-        private static object Call(object target, string name, params object[] args)
-        {
-            Type type = target as Type ?? target.GetType();
-            MethodInfo method = type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-            try
-            {
-                return method.Invoke(target is Type ? null : target, args);
-            }
-            catch (TargetInvocationException e)
-            {
-                throw e.InnerException;
-            }
-        }
-
         private static List<ExternalOperation> Clouds(Document document) => Document3D.GetExternalOperations(document).ToList();
 
         private static string Scan(PluginHost host, string name)
@@ -96,7 +73,7 @@ namespace PointCloud.Tests
                 string scan = Scan(host, "hall.txt");
 
                 using (AnswerDialogs(Ok(scan), Ok()))
-                    RunCommand(host.Plugin, document, Commands.Convert);
+                    host.RunCommand(document, Commands.Convert);
 
                 ExternalOperation operation = Assert.Single(Clouds(document));
                 Assert.Equal("hall", operation.Name);
@@ -126,7 +103,7 @@ namespace PointCloud.Tests
                     : refusal == "not empty" ? Ok(first: () => File.WriteAllText(own, "the user's"))
                     : Ok();
                 using (AnswerDialogs(Ok(scan), picker))
-                    RunCommand(host.Plugin, document, Commands.Convert);
+                    host.RunCommand(document, Commands.Convert);
 
                 Assert.Empty(Clouds(document));
                 Assert.Empty(document.Transactions);
@@ -169,14 +146,14 @@ namespace PointCloud.Tests
             using (var host = new PluginHost())
             {
                 Document document = host.NewSavedDocument();
-                Call(host.Plugin, "CreatepointCloudObjectByPath", document, Directory.CreateDirectory(Path.Combine(host.Folder, "empty")).FullName);
+                PluginHost.Call(host.Plugin, "CreatepointCloudObjectByPath", document, Directory.CreateDirectory(Path.Combine(host.Folder, "empty")).FullName);
 
                 Assert.Empty(Clouds(document));
                 Assert.Empty(document.Transactions);
                 Assert.Equal(Resources.IDS_Error_FolderNoPointCloud, Assert.Single(document.Diagnostics).Text);
 
                 Document unsaved = Host.NewDocument();
-                Assert.False((bool)Call(typeof(PointCloudPlugin), "PromptFileSave", unsaved));
+                Assert.False((bool)PluginHost.Call(typeof(PointCloudPlugin), "PromptFileSave", unsaved));
                 Assert.Equal(Resources.IDS_SaveFileMsg, Assert.Single(unsaved.Diagnostics).Text);
             }
         }
@@ -211,8 +188,8 @@ namespace PointCloud.Tests
                 {
                     Document document = host.NewSavedDocument();
                     var link = new Uri(prefix + "hall/");
-                    Call(host.Plugin, "CreatepointCloudObjectByUri", document, link);
-                    Call(host.Plugin, "CreatepointCloudObjectByUri", document, new Uri(prefix + "nothing/"));
+                    PluginHost.Call(host.Plugin, "CreatepointCloudObjectByUri", document, link);
+                    PluginHost.Call(host.Plugin, "CreatepointCloudObjectByUri", document, new Uri(prefix + "nothing/"));
 
                     var pointCloudObject = (PointCloudObject)Assert.Single(Clouds(document)).ConstObject;
                     Assert.Equal(link, pointCloudObject.Data.Link);
@@ -236,18 +213,18 @@ namespace PointCloud.Tests
                 ExternalOperation operation = host.AddCloud(document, folder);
                 var pointCloudObject = (PointCloudObject)operation.ConstObject;
 
-                Assert.False((bool)Call(pointCloudObject, "ApplyPath", folder, document));
-                Assert.False((bool)Call(pointCloudObject, "ApplyPath", "  ", document));
-                Assert.True((bool)Call(pointCloudObject, "ApplyPath", "https://cloud.test/hall/", document));
+                Assert.False((bool)PluginHost.Call(pointCloudObject, "ApplyPath", folder, document));
+                Assert.False((bool)PluginHost.Call(pointCloudObject, "ApplyPath", "  ", document));
+                Assert.True((bool)PluginHost.Call(pointCloudObject, "ApplyPath", "https://cloud.test/hall/", document));
                 Assert.Equal(new Uri("https://cloud.test/hall/"), pointCloudObject.Data.Link);
                 Assert.Null(pointCloudObject.Data.Folder);
                 Assert.Equal(new[] { "PointCloudURL" }, Host.GetPropList(operation).Items.Select(p => p.Key));
-                Assert.False((bool)Call(pointCloudObject, "ApplyPath", "https://cloud.test/hall/", document));
+                Assert.False((bool)PluginHost.Call(pointCloudObject, "ApplyPath", "https://cloud.test/hall/", document));
 
-                Assert.True((bool)Call(pointCloudObject, "ApplyPath", "ftp://cloud.test/hall", document));
+                Assert.True((bool)PluginHost.Call(pointCloudObject, "ApplyPath", "ftp://cloud.test/hall", document));
                 Assert.Equal("ftp://cloud.test/hall", pointCloudObject.Data.Folder);
                 Assert.Null(pointCloudObject.Data.Link);
-                Assert.True((bool)Call(pointCloudObject, "ApplyPath", folder, document));
+                Assert.True((bool)PluginHost.Call(pointCloudObject, "ApplyPath", folder, document));
                 Assert.Equal("hall", Host.GetTextProp(operation, "PointCloudFolder"));
                 Assert.Equal(new[] { "PointCloudFolder" }, Host.GetPropList(operation).Items.Select(p => p.Key));
             }

@@ -1,6 +1,4 @@
-using System.Collections;
 using System.Linq;
-using System.Reflection;
 using WELBETOR.Plugins.PointCloud;
 using WelbeTor;
 using WelbeTor.Model;
@@ -21,9 +19,7 @@ namespace PointCloud.Tests
         /// </summary>
         private static TransformCommand StartTransform(PluginHost host, Document document)
         {
-            var infos = (IDictionary)typeof(PointCloudPlugin).GetField("_commandInfos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Plugin);
-            var info = (CommandInfo)infos[Commands.Transform];
-            Record.Exception(() => info.Command(document, info));
+            Record.Exception(() => host.RunCommand(document, Commands.Transform));
             return (TransformCommand)document.RunningCommand;
         }
 

@@ -111,7 +111,7 @@ namespace WELBETOR.Plugins.PointCloud
         /// Converts the GDI icon through a PNG stream. OnLoad reads the stream in full, and Freeze
         /// lets the image be shared. A failed conversion leaves the button without an icon.
         /// </summary>
-        private static void SetButtonIcon(Image? target, System.Drawing.Icon? icon)
+        internal static void SetButtonIcon(Image? target, System.Drawing.Icon? icon)
         {
             if (target == null || icon == null) return;
             try

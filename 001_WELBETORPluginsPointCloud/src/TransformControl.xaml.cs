@@ -2,14 +2,12 @@ using WelbeTor.Model;
 using WelbeTor.Model.Model3D;
 using System;
 using System.Collections.ObjectModel;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace WELBETOR.Plugins.PointCloud
 {
@@ -52,11 +50,11 @@ namespace WELBETOR.Plugins.PointCloud
 			// These two texts have no PublicResources passthrough for x:Static, so they are set here.
 			ClearSourceCSButton.ToolTip = Properties.Resources.IDS_Transform_ClearSourceCSTooltip;
 			ClearTargetCSButton.ToolTip = Properties.Resources.IDS_Transform_ClearTargetCSTooltip;
-			SetButtonIcon(ClearSourceCSButtonIcon, Properties.Resources.IDI_Cancel);
-			SetButtonIcon(ClearTargetCSButtonIcon, Properties.Resources.IDI_Cancel);
-			SetButtonIcon(AddStepButtonIcon, Properties.Resources.IDI_Add);
-			SetButtonIcon(RemoveSelectedButtonIcon, Properties.Resources.IDI_RemoveSel);
-			SetButtonIcon(ClearButtonIcon, Properties.Resources.IDI_RemoveAll);
+			ClippingRegionsControl.SetButtonIcon(ClearSourceCSButtonIcon, Properties.Resources.IDI_Cancel);
+			ClippingRegionsControl.SetButtonIcon(ClearTargetCSButtonIcon, Properties.Resources.IDI_Cancel);
+			ClippingRegionsControl.SetButtonIcon(AddStepButtonIcon, Properties.Resources.IDI_Add);
+			ClippingRegionsControl.SetButtonIcon(RemoveSelectedButtonIcon, Properties.Resources.IDI_RemoveSel);
+			ClippingRegionsControl.SetButtonIcon(ClearButtonIcon, Properties.Resources.IDI_RemoveAll);
 
 			// Keeps Remove and Remove all enabled state in step with every add or remove.
 			_steps.CollectionChanged += (sender, args) => UpdateButtonsState();
@@ -325,44 +323,5 @@ namespace WELBETOR.Plugins.PointCloud
 		}
 
 		#endregion // Event handlers
-
-		#region Icons
-
-		/// <summary>
-		/// Converts the GDI icon through a PNG stream, as CutControl does. A failed conversion
-		/// leaves the button without an icon.
-		/// </summary>
-		private static void SetButtonIcon(Image target, System.Drawing.Icon icon)
-		{
-			if (icon == null)
-				return;
-
-			try
-			{
-				using (var bmp = icon.ToBitmap())
-				{
-					byte[] pngData;
-					using (var stream = new MemoryStream())
-					{
-						bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-						pngData = stream.ToArray();
-					}
-
-					var image = new BitmapImage();
-					image.BeginInit();
-					image.StreamSource = new MemoryStream(pngData);
-					image.CacheOption = BitmapCacheOption.OnLoad;
-					image.EndInit();
-					image.Freeze();
-					target.Source = image;
-				}
-			}
-			catch
-			{
-				// Icon loading failed, button will show empty
-			}
-		}
-
-		#endregion // Icons
 	} // class TransformControl
 }
