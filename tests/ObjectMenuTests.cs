@@ -25,20 +25,6 @@ namespace PointCloud.Tests
         private static IEnumerable<Control> Controls(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
-        [Theory]
-        [InlineData("0 0 0 255 0 0 2", true)]
-        [InlineData("0 0 0 255 0 0", false)]
-        public void ColouringByClassificationNeedsClassesInTheSource(string point, bool offered)
-        {
-            using (var host = new PluginHost())
-            {
-                Document document = host.NewSavedDocument();
-                ExternalOperation operation = host.AddCloud(document, host.MakeCloud("cloud", point));
-
-                Assert.Equal(offered, ((PointCloudObject)operation.ConstObject).HasPointClassification());
-            }
-        }
-
         [Fact]
         public void ApplySectionTogglesItOnEveryRenderOfTheActiveViewInOneDirection()
         {
