@@ -124,7 +124,7 @@ namespace PointCloud.Tests
         }
 
         [Fact]
-        public void ImportOffersTheFiveFiltersAndMakesAnObjectOfTheConvertedFile()
+        public void ImportOffersTheFiveFiltersAndConvertsTheFileIntoAFolderWithoutAnObject()
         {
             using (var host = new PluginHost())
             {
@@ -134,9 +134,9 @@ namespace PointCloud.Tests
                 using (AnswerDialogs(Ok()))
                     Host.ImportFile(document, Scan(host, "hall.txt"), 2);
 
-                ExternalOperation operation = Assert.Single(Clouds(document));
-                Assert.Equal("hall", operation.Name);
-                Assert.Equal("hall", ((PointCloudObject)operation.ConstObject).Data.Folder);
+                Assert.Equal(Points, File.ReadAllLines(Path.Combine(host.Folder, "hall", "points.txt")));
+                Assert.Empty(Clouds(document));
+                Assert.Empty(document.Transactions);
             }
         }
 

@@ -34,12 +34,19 @@ namespace PointCloud.Tests
             }
         }
 
-        [Fact]
-        public void RibbonGroupsMissingFromTheStateFileAreRemoved()
+        /// <summary>
+        /// A saved ribbon's group of an older layout is removed; one that already holds the
+        /// plug-in's group makes the tab reload from the plug-in's file. Either way the tab ends
+        /// with one group holding the ten commands.
+        /// </summary>
+        [Theory]
+        [InlineData("Old panel")]
+        [InlineData("Point Cloud")]
+        public void RibbonTabEndsWithOneGroupOfTheCommands(string savedGroup)
         {
             string stateFile = Path.Combine(Path.GetTempPath(), "old-ribbon-" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(stateFile,
-                "<ribbon><tab guid=\"3078DBEF-6396-4F56-BE07-EFA7FE3FD47F\" caption=\"Point Cloud\"><group title=\"Old panel\" /></tab></ribbon>");
+                "<ribbon><tab guid=\"3078DBEF-6396-4F56-BE07-EFA7FE3FD47F\" caption=\"Point Cloud\"><group title=\"" + savedGroup + "\" /></tab></ribbon>");
             Host.Reset();
             RibbonBar.LoadTabsFromFile(stateFile);
             File.Delete(stateFile);
@@ -47,7 +54,9 @@ namespace PointCloud.Tests
             using (var host = new PluginHost(reset: false))
             {
                 RibbonTab tab = Application.ActiveMainWindow.RibbonBar.Tabs.Single(t => t.GUID == host.Plugin.ID);
-                Assert.Equal(new[] { "Point Cloud" }, tab.Groups.Select(g => g.Caption));
+                RibbonGroup group = Assert.Single(tab.Groups);
+                Assert.Equal("Point Cloud", group.Caption);
+                Assert.Equal(Enumerable.Range(1, 10), group.CommandIds);
             }
         }
 

@@ -296,8 +296,7 @@ namespace WELBETOR.Plugins.PointCloud
                 case 3: // Autodesk ReCap .rcp
                 case 4: // Riegl .rxp
                 case 5: // Zoller+Fröhlich .ZF / .ZFS
-                    string path = Utils.ConvertPointCloudsToQbitec(args.Document, args.FilePath);
-                    if (!string.IsNullOrWhiteSpace(path)) CreatepointCloudObjectByPath(args.Document, path);
+                    Utils.ConvertPointCloudsToQbitec(args.Document, args.FilePath);
                     break;
             }
         }
