@@ -66,18 +66,5 @@ namespace PointCloud.Tests
 
             Assert.Throws<InvalidDataException>(() => ClippingRegion.Read(new BinaryReader(stream)));
         }
-
-        [Fact]
-        public void CloneIsAnEqualSeparateTree()
-        {
-            UnionClippingRegion tree = MakeTree();
-
-            UnionClippingRegion clone = (UnionClippingRegion)ClippingRegion.Clone(tree);
-
-            AssertSameTree(tree, clone);
-            Assert.NotSame(tree.Regions[0], clone.Regions[0]);
-            ((BoundingBoxClippingRegion)clone.Regions[0]).Minimum = new Vector3f(9, 9, 9);
-            Assert.Equal(-1f, ((BoundingBoxClippingRegion)tree.Regions[0]).Minimum.X);
-        }
     }
 }

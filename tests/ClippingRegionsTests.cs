@@ -66,6 +66,22 @@ namespace PointCloud.Tests
         }
 
         [Fact]
+        public void ABoxPlacedOnARenderSpansItsCloudTurnedAndMovedByTheModelMatrix()
+        {
+            using (var host = new PluginHost())
+            {
+                // A quarter turn about Z, then a shift to (10, 20, 30) m (column-major).
+                float[] model = { 0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 10, 20, 30, 1 };
+                RenderWrapper render = Session.Create(host.MakeCloud("cloud", "0 0 0", "1 2 3"), model);
+
+                BoundingBoxClippingRegion box = ClippingRegionFactory.CreateBoundingBoxFromRender(render);
+
+                Assert.Equal(new Vector3f(8, 20, 30), box.Minimum);
+                Assert.Equal(new Vector3f(10, 21, 33), box.Maximum);
+            }
+        }
+
+        [Fact]
         public void BooleansOfSelectedRegionsReachThePreviewInTheViewsScreenSpace()
         {
             using (var host = new PluginHost())

@@ -1,14 +1,12 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using WELBETOR.Plugins.PointCloud;
 using WelbeTor;
 using WelbeTor.Model;
 using WelbeTor.Model.Model3D;
 using WelbeTor.Plugins.PointCloud;
 using Xunit;
-using Application = System.Windows.Forms.Application;
 using Menu = WelbeTor.Model.Model3D.Menu;
 
 namespace PointCloud.Tests
@@ -21,9 +19,6 @@ namespace PointCloud.Tests
     {
         private static NamedClippingRegion Named(string name) =>
             new NamedClippingRegion { Name = name, Region = new SphericalClippingRegion(new Vector3f(0, 0, 0), 1) };
-
-        private static IEnumerable<Control> Controls(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
         [Fact]
         public void ApplySectionTogglesItOnEveryRenderOfTheActiveViewInOneDirection()
@@ -118,28 +113,8 @@ namespace PointCloud.Tests
                 Document document = host.NewSavedDocument();
                 ExternalOperation operation = host.AddCloud(document, host.MakeCloud("cloud", "0 0 0 255 0 0 2", "1 2 3 0 255 0 6"));
                 string chosen = Path.Combine(host.Folder, "exported");
-                // The user types the file name into the (Mono) save dialog and presses Save.
-                var timer = new Timer { Interval = 100 };
-                timer.Tick += (sender, e) =>
-                {
-                    foreach (Form dialog in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        timer.Stop();
-                        ComboBox name = Controls(dialog).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
-                        Button save = Controls(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Save");
-                        if (name == null || save == null)
-                        {
-                            dialog.Close();
-                            continue;
-                        }
-                        name.Text = chosen;
-                        save.PerformClick();
-                    }
-                };
-                timer.Start();
-
-                PluginHost.Call(operation.ConstObject, "ExportPointCloud");
-                timer.Dispose();
+                using (PluginHost.AnswerDialogs(PluginHost.Ok(chosen)))
+                    PluginHost.Call(operation.ConstObject, "ExportPointCloud");
 
                 Assert.Equal(new[] { "0 0 0 255 0 0 2", "1 2 3 0 255 0 6" }, File.ReadAllLines(chosen + ".txt"));
                 DiagnosticsMessage message = Assert.Single(document.Diagnostics);

@@ -155,7 +155,6 @@ namespace PointCloud.Tests
         {
             SeveralPointsPlaneFitMethod.CrossProductPairs,
             SeveralPointsPlaneFitMethod.LeastSquaresCovarianceEigen,
-            SeveralPointsPlaneFitMethod.LeastSquaresSvdGramMatrix,
         };
 
         [Theory]

@@ -10,6 +10,7 @@ using WelbeTor.Model;
 using WelbeTor.Model.Model3D;
 using WelbeTor.Plugins.PointCloud;
 using Xunit;
+using Forms = System.Windows.Forms;
 
 // The host stand-in and the plug-in keep static state (the application, the running commands), so
 // the tests run one at a time.
@@ -139,6 +140,37 @@ namespace PointCloud.Tests
                 throw;
             }
         }
+
+        /// <summary>
+        /// Answers the modal WinForms dialogs the code shows next, in order (then cancels any
+        /// other): a timer on the test's thread ticks inside each dialog's modal loop.
+        /// </summary>
+        public static IDisposable AnswerDialogs(params Action<Forms.Form>[] answers)
+        {
+            int next = 0;
+            Forms.Form answered = null;
+            var timer = new Forms.Timer { Interval = 50 };
+            timer.Tick += (sender, args) =>
+            {
+                Forms.Form dialog = Forms.Application.OpenForms.Cast<Forms.Form>().FirstOrDefault(f => f.Modal && f != answered);
+                if (dialog == null)
+                    return;
+                answered = dialog;
+                (next < answers.Length ? answers[next++] : Cancel)(dialog);
+            };
+            timer.Start();
+            return timer;
+        }
+
+        /// <summary>OK, after typing the text into the dialog's focused box (the file name).</summary>
+        public static Action<Forms.Form> Ok(string text = null) => dialog =>
+        {
+            if (text != null)
+                dialog.ActiveControl.Text = text;
+            dialog.AcceptButton.PerformClick();
+        };
+
+        public static readonly Action<Forms.Form> Cancel = dialog => dialog.CancelButton.PerformClick();
 
         /// <summary>
         /// Runs a registered command's delegate as OnCommand does behind the licence gate; an

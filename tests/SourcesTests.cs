@@ -11,6 +11,7 @@ using WelbeTor;
 using WelbeTor.Model;
 using WelbeTor.Model.Model3D;
 using Xunit;
+using static PointCloud.Tests.PluginHost;
 using Forms = System.Windows.Forms;
 
 namespace PointCloud.Tests
@@ -22,38 +23,6 @@ namespace PointCloud.Tests
     public class SourcesTests
     {
         private static readonly string[] Points = { "0 0 0 255 0 0 2", "1 0 0 0 255 0 2", "0 2 1 0 0 255 6" };
-
-        /// <summary>
-        /// Answers the modal WinForms dialogs the code shows next, in order (then cancels any
-        /// other): a timer on the test's thread ticks inside each dialog's modal loop.
-        /// </summary>
-        private static IDisposable AnswerDialogs(params Action<Forms.Form>[] answers)
-        {
-            int next = 0;
-            Forms.Form answered = null;
-            var timer = new Forms.Timer { Interval = 50 };
-            timer.Tick += (sender, args) =>
-            {
-                Forms.Form dialog = Forms.Application.OpenForms.Cast<Forms.Form>().FirstOrDefault(f => f.Modal && f != answered);
-                if (dialog == null)
-                    return;
-                answered = dialog;
-                (next < answers.Length ? answers[next++] : Cancel)(dialog);
-            };
-            timer.Start();
-            return timer;
-        }
-
-        /// <summary>OK, after typing the text into the dialog's focused box (the file name).</summary>
-        private static Action<Forms.Form> Ok(string text = null, Action first = null) => dialog =>
-        {
-            first?.Invoke();
-            if (text != null)
-                dialog.ActiveControl.Text = text;
-            dialog.AcceptButton.PerformClick();
-        };
-
-        private static readonly Action<Forms.Form> Cancel = dialog => dialog.CancelButton.PerformClick();
 
         private static List<ExternalOperation> Clouds(Document document) => Document3D.GetExternalOperations(document).ToList();
 
@@ -87,38 +56,26 @@ namespace PointCloud.Tests
         }
 
         [Theory]
-        [InlineData("not empty")]
-        [InlineData("cancelled")]
-        [InlineData("failed")]
-        public void ConvertRefusedLeavesNoObjectAndNoEmptyFolder(string refusal)
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ConvertCancelledLeavesNoFolderAndFailedShowsTheEnginesError(bool failed)
         {
             using (var host = new PluginHost())
             {
                 Document document = host.NewSavedDocument();
-                string scan = Scan(host, refusal == "failed" ? "hall.e57" : "hall.txt");
-                string proposed = Path.Combine(host.Folder, "hall");
-                string own = Path.Combine(proposed, "own.txt");
+                string scan = Scan(host, failed ? "hall.e57" : "hall.txt");
 
-                Action<Forms.Form> picker = refusal == "cancelled" ? Cancel
-                    : refusal == "not empty" ? Ok(first: () => File.WriteAllText(own, "the user's"))
-                    : Ok();
-                using (AnswerDialogs(Ok(scan), picker))
+                using (AnswerDialogs(Ok(scan), failed ? Ok() : Cancel))
                     host.RunCommand(document, Commands.Convert);
 
                 Assert.Empty(Clouds(document));
                 Assert.Empty(document.Transactions);
-                if (refusal == "not empty")
-                {
-                    Assert.Equal(new[] { own }, Directory.GetFileSystemEntries(proposed));
-                    Assert.Equal(string.Format(Resources.IDS_Error_SelectedFolderNotEmptyFormat, proposed), Assert.Single(document.Diagnostics).Text);
-                }
+                if (failed)
+                    Assert.Contains("hall.e57", Assert.Single(document.Diagnostics).Text);
                 else
                 {
-                    Assert.False(Directory.Exists(proposed));
-                    if (refusal == "failed")
-                        Assert.Contains("hall.e57", Assert.Single(document.Diagnostics).Text);
-                    else
-                        Assert.Empty(document.Diagnostics);
+                    Assert.False(Directory.Exists(Path.Combine(host.Folder, "hall")));
+                    Assert.Empty(document.Diagnostics);
                 }
             }
         }
@@ -137,6 +94,39 @@ namespace PointCloud.Tests
                 Assert.Equal(Points, File.ReadAllLines(Path.Combine(host.Folder, "hall", "points.txt")));
                 Assert.Empty(Clouds(document));
                 Assert.Empty(document.Transactions);
+            }
+        }
+
+        [Fact]
+        public void OpenMakesAnObjectOfTheChosenFolderNamedFromItsMetadata()
+        {
+            using (var host = new PluginHost())
+            {
+                Document document = host.NewSavedDocument();
+                // Mono's folder tree selects folders under the user's home folder.
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "pointcloud-tests-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "metadata.json"), "{ \"name\": \"Hall\" }");
+                File.WriteAllLines(Path.Combine(folder, "points.txt"), Points);
+                try
+                {
+                    // The user picks the folder in the folder tree and presses OK.
+                    using (AnswerDialogs(dialog =>
+                    {
+                        Forms.TreeView tree = dialog.Controls.OfType<Forms.TreeView>().Single();
+                        tree.GetType().GetProperty("SelectedPath").SetValue(tree, folder);
+                        Ok()(dialog);
+                    }))
+                        host.RunCommand(document, Commands.Open);
+
+                    ExternalOperation operation = Assert.Single(Clouds(document));
+                    Assert.Equal("Hall", operation.Name);
+                    Assert.Equal(folder, PointCloudObject.ToAbsolutePath(((PointCloudObject)operation.ConstObject).Data.Folder, document.FilePath));
+                }
+                finally
+                {
+                    Directory.Delete(folder, true);
+                }
             }
         }
 

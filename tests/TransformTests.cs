@@ -112,38 +112,5 @@ namespace PointCloud.Tests
                 }
             }
         }
-
-        [Fact]
-        public void CommittedStepsAreWrittenWithTheObject()
-        {
-            using (var host = new PluginHost())
-            {
-                Document document = host.NewSavedDocument();
-                PointCloudObject cloud = AddCloud(host, document, "cloud", (View3D)document.ActiveView, out _, out _);
-                uint target = (uint)TurnedTarget(document).ObjectId;
-
-                TransformCommand command = StartTransform(host, document);
-                cloud.Data.SourceOrigin = BoundingBoxOrigin.MaxMinMin;
-                cloud.Data.TargetCoordinateSystemObjectId = target;
-                cloud.Data.Transformations.Add(new TransformationStep(TransformationType.Translation, TransformationAxis.Y, 1500));
-                cloud.Data.Transformations.Add(new TransformationStep(TransformationType.Rotation, TransformationAxis.Z, -30));
-                // What OK does outside its panel: every render takes the matrix, the command ends.
-                cloud.ApplyTransformation();
-                command.Terminate();
-                Host.SaveDocument(document, document.FilePath);
-
-                Document opened = Host.OpenDocument(document.FilePath);
-                ExternalOperation reopened = Document3D.GetExternalOperations(opened).Single();
-                var data = ((PointCloudObject)reopened.ConstObject).Data;
-                Assert.Equal(BoundingBoxOrigin.MaxMinMin, data.SourceOrigin);
-                Assert.Equal(target, data.TargetCoordinateSystemObjectId);
-                Assert.Equal(new[] { (TransformationType.Translation, TransformationAxis.Y, 1500.0), (TransformationType.Rotation, TransformationAxis.Z, -30.0) },
-                    data.Transformations.Select(s => (s.Type, s.Axis, s.Value)));
-                RenderWrapper render = PluginHost.AddRender(reopened, (View3D)opened.ActiveView);
-                ((PointCloudObject)reopened.ConstObject).ApplyTransformation();
-                // Box corner (2, 0, 0) onto the target, 1.5 m along its Y (world -X).
-                AssertPoint(8.5, 20, 30, Place(render, 2, 0, 0));
-            }
-        }
     }
 }

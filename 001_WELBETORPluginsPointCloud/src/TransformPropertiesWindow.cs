@@ -24,7 +24,7 @@ namespace WELBETOR.Plugins.PointCloud
             Command = i_command;
             Caption = Plugins.PointCloud.Properties.Resources.IDS_TransformProperties;
             PropertiesHeaderType = PropertiesWindow.HeaderType.Full;
-            EnableHeaderButton(PropertiesWindowHeaderButton.Ok, true);
+            EnableHeaderButton(PropertiesWindowHeaderButton.OK, true);
             EnableHeaderButton(PropertiesWindowHeaderButton.Cancel, true);
             EnableHeaderButton(PropertiesWindowHeaderButton.Help, true);
 

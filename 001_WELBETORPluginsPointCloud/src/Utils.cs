@@ -239,10 +239,7 @@ namespace WELBETOR.Plugins.PointCloud
                 if (!IsDirectoryEmpty(outputFolderPath))
                 {
                     AlertUtils.ShowError(targetDoc, string.Format(Properties.Resources.IDS_Error_SelectedFolderNotEmptyFormat, outputFolderPath));
-                    // The placeholder is removed only when another folder was chosen; chosen, it
-                    // is the folder found not empty.
-                    if (string.Compare(outputFolderPath, temporaryFolder, true) != 0)
-                        Directory.Delete(temporaryFolder);
+                    Directory.Delete(temporaryFolder);
                     return null;
                 }
 
@@ -277,9 +274,6 @@ namespace WELBETOR.Plugins.PointCloud
                 else
                 {
                     AlertUtils.ShowError(targetDoc, convertResult);
-                    // The working folders, and the chosen folder if nothing else is in it, are
-                    // removed so a failed conversion leaves no empty folder.
-                    RemoveEmptySubfolders(outputFolderPath);
                     return null;
                 }
             }
