@@ -73,15 +73,13 @@ namespace WelbeTor
         public RibbonBar RibbonBar { get; } = new RibbonBar();
         public StatusBar StatusBar { get; } = new StatusBar();
 
-        // Nesting depth of wait-cursor requests.
-        public int WaitCursorDepth { get; private set; }
-
-        public void StartWaitCursor() => WaitCursorDepth++;
+        // The stand-in shows no cursor.
+        public void StartWaitCursor()
+        {
+        }
 
         public void EndWaitCursor()
         {
-            if (WaitCursorDepth > 0)
-                WaitCursorDepth--;
         }
     }
 
@@ -92,36 +90,26 @@ namespace WelbeTor
         }
 
         public string Prompt { get; set; }
-        public bool InProgress { get; private set; }
-        public int ProgressRange { get; private set; }
-        public int ProgressStep { get; private set; }
-        public int ProgressPosition { get; private set; }
 
-        // While locked, StepProgress leaves the bar where it is.
-        public bool ProgressLocked { get; private set; }
-
+        // The stand-in shows no progress bar.
         public void StartProgress(int range, int step)
         {
-            InProgress = true;
-            ProgressRange = range;
-            ProgressStep = step;
-            ProgressPosition = 0;
-            ProgressLocked = false;
         }
 
         public void StepProgress()
         {
-            if (InProgress && !ProgressLocked)
-                ProgressPosition = Math.Min(ProgressRange, ProgressPosition + ProgressStep);
         }
 
-        public void LockProgress() => ProgressLocked = true;
-        public void UnlockProgress() => ProgressLocked = false;
+        public void LockProgress()
+        {
+        }
+
+        public void UnlockProgress()
+        {
+        }
 
         public void EndProgress()
         {
-            InProgress = false;
-            ProgressLocked = false;
         }
     }
 

@@ -109,7 +109,6 @@ namespace WelbeTor.Command
             OkCancelZoom
         }
 
-        private readonly Dictionary<PropertiesWindowHeaderButton, bool> _buttonStates = new Dictionary<PropertiesWindowHeaderButton, bool>();
         private readonly List<PropertiesWindowWpfForm> _forms = new List<PropertiesWindowWpfForm>();
 
         public PropertiesWindow()
@@ -122,24 +121,12 @@ namespace WelbeTor.Command
         public HeaderType PropertiesHeaderType { get; set; }
         public IReadOnlyList<PropertiesWindowWpfForm> WpfForms => _forms.AsReadOnly();
 
-        // A header button is enabled unless EnableHeaderButton turned it off.
-        public bool IsHeaderButtonEnabled(PropertiesWindowHeaderButton button)
+        // The stand-in shows no header buttons.
+        protected void EnableHeaderButton(PropertiesWindowHeaderButton button, bool enable)
         {
-            return !_buttonStates.TryGetValue(button, out bool enabled) || enabled;
         }
-
-        protected void EnableHeaderButton(PropertiesWindowHeaderButton button, bool enable) => _buttonStates[button] = enable;
 
         protected void AppendWpfForm(PropertiesWindowWpfForm form) => _forms.Add(form);
-
-        // Host side: the user presses a header button; a disabled one does nothing.
-        internal bool Press(PropertiesWindowHeaderButton button)
-        {
-            if (!IsHeaderButtonEnabled(button))
-                return false;
-            HeaderButtonPressed?.Invoke(this, new PropetiesWindowHeaderButtonPressedEventArgs(button));
-            return true;
-        }
     }
 
     // An interactive command: Run starts it, the host then sends it keys, mouse clicks, selections

@@ -49,12 +49,6 @@ namespace WelbeTor.Model.Model3D.Geometry
 
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
-        // Dot product.
-        public static double operator *(BaseDirection a, BaseDirection b)
-        {
-            return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        }
-
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
 

@@ -15,8 +15,6 @@ namespace WelbeTor
     {
         private static readonly List<Plugin> _plugins = new List<Plugin>();
 
-        public static IReadOnlyList<Plugin> Plugins => _plugins.AsReadOnly();
-
         // Forgets the loaded plug-ins and open documents and starts with a new main window.
         public static void Reset()
         {
@@ -69,15 +67,6 @@ namespace WelbeTor
             return document;
         }
 
-        public static void CloseDocument(Document document)
-        {
-            document.RunningCommand?.Terminate();
-            document.Raise(p => p.InvokeClosingDocument(new DocumentEventArgs(document)));
-            foreach (var view in document.Views.ToList())
-                DestroyView(document, view);
-            Application.RemoveDocument(document);
-        }
-
         public static View3D CreateView3D(Document document) => AddView(document, new View3D(document));
 
         public static View2D CreateView2D(Document document, Page page) => AddView(document, new View2D(document, page));
@@ -87,12 +76,6 @@ namespace WelbeTor
             document.AddView(view);
             document.Raise(p => p.InvokeViewCreated(new ViewEventArgs(document, view)));
             return view;
-        }
-
-        public static void ActivateView(Document document, View view)
-        {
-            document.ActiveView = view;
-            document.Raise(p => p.InvokeViewActivated(new ViewEventArgs(document, view)));
         }
 
         // Raises destroying-view while the view still exists, then removes it.
@@ -138,30 +121,6 @@ namespace WelbeTor
             return commandUI;
         }
 
-        // The context menu of a plug-in's object, or null when the object offers none.
-        public static Menu GetContextMenu(ExternalOperation operation)
-        {
-            var menu = new Menu();
-            menu.CreatePopup();
-            return operation.ConstObject?.InvokeGetContextMenu(menu) == true ? menu : null;
-        }
-
-        // An entry of the object's context menu was chosen.
-        public static bool ObjectCommand(ExternalOperation operation, int commandId, View view)
-        {
-            return operation.ConstObject?.InvokeOnCommand(commandId, view ?? operation.Document?.ActiveView) == true;
-        }
-
-        // The popup menu the host shows for an object (null: the view background) in a view; the
-        // attached plug-ins add their entries.
-        public static Menu TrackingPopupMenu(Document document, ModelObject obj, View view)
-        {
-            var menu = new Menu();
-            menu.CreatePopup();
-            document.Raise(p => p.InvokeTrackingContextPopupMenu(new TrackingContextPopupMenuEventArgs(document, obj, view, menu)));
-            return menu;
-        }
-
         // The filters the plug-ins add to the import dialog.
         public static IReadOnlyList<ImportFilter> ShowImportDialog(Document document)
         {
@@ -176,11 +135,6 @@ namespace WelbeTor
         {
             foreach (var plugin in _plugins.ToList())
                 plugin.InvokeImportDialogShown(new ImportExportDialogShownEventArgs(document, path, filterId));
-        }
-
-        public static ProxyObject.PropertyChange EditProperties(ExternalOperation operation)
-        {
-            return operation.ConstObject?.InvokeEditProperties() ?? ProxyObject.PropertyChange.NoChanges;
         }
 
         public static PropertyArray GetPropList(ExternalOperation operation)
@@ -210,25 +164,6 @@ namespace WelbeTor
             if (command.IsRunning)
                 command.OnKeyPressed(args);
             return args;
-        }
-
-        // Asks a running command whether it takes the object; if so it is selected.
-        public static bool Select(PluginCommand command, ModelObject obj)
-        {
-            if (!command.IsRunning)
-                return false;
-            var args = new SelectEventArgs(obj);
-            command.OnSelect(args);
-            if (args.Result)
-                command.CommandDocument?.Selection.Select(obj);
-            return args.Result;
-        }
-
-        // Presses a header button of the running command's properties window; false when there is
-        // no such window or the button is disabled.
-        public static bool PressHeaderButton(PluginCommand command, PropertiesWindowHeaderButton button)
-        {
-            return command.IsRunning && command.PropertiesWindow != null && command.PropertiesWindow.Press(button);
         }
     }
 }

@@ -2,17 +2,18 @@
 using System;
 using WelbeTor.Model.Model3D.Geometry;
 
-// A manipulator keeps a committed value and a pending one (equal until the user drags). The
-// host-side methods Enqueue… (a drag step) and Commit… (the drag ends) raise their events.
+// The stand-in has no drags: a manipulator's pending value is its committed one, and its events
+// are not raised.
 namespace WelbeTor.Model.Model3D.Visual.Manipulators
 {
     public class Manipulator : IDisposable
     {
         public bool Visible { get; set; }
         public bool UseDynamicEditor { get; set; }
-        public bool IsDisposed { get; private set; }
 
-        public void Dispose() => IsDisposed = true;
+        public void Dispose()
+        {
+        }
     }
 
     public class ManipulatorEventArgs : EventArgs
@@ -46,8 +47,6 @@ namespace WelbeTor.Model.Model3D.Visual.Manipulators
     {
         private Point3D _origin = new Point3D(0, 0, 0);
         private Direction[] _axes = DefaultAxes();
-        private Point3D _pendingOrigin = new Point3D(0, 0, 0);
-        private Direction[] _pendingAxes = DefaultAxes();
 
         public CoordSystemManipulator()
         {
@@ -58,31 +57,14 @@ namespace WelbeTor.Model.Model3D.Visual.Manipulators
 
         public void ResetCoordSystem(Point3D origin, Direction directionX, Direction directionY, Direction directionZ)
         {
-            _origin = _pendingOrigin = origin;
+            _origin = origin;
             _axes = new[] { directionX, directionY, directionZ };
-            _pendingAxes = (Direction[])_axes.Clone();
         }
 
         public Point3D GetCommitedOrigin() => _origin;
-        public Point3D GetPendingOrigin() => _pendingOrigin;
+        public Point3D GetPendingOrigin() => _origin;
         public Direction GetCommitedDirection(int axis) => _axes[axis];
-        public Direction GetPendingDirection(int axis) => _pendingAxes[axis];
-
-        // Host side: the user drags the coordinate system.
-        public void Enqueue(Point3D origin, Direction directionX, Direction directionY, Direction directionZ)
-        {
-            _pendingOrigin = origin;
-            _pendingAxes = new[] { directionX, directionY, directionZ };
-            ModificationEnqueued?.Invoke(this, new ModificationEnqueuedEventArgs(this));
-        }
-
-        // Host side: the drag ends.
-        public void Commit()
-        {
-            _origin = _pendingOrigin;
-            _axes = (Direction[])_pendingAxes.Clone();
-            ModificationCommited?.Invoke(this, new ModificationCommitedEventArgs(this));
-        }
+        public Direction GetPendingDirection(int axis) => _axes[axis];
 
         private static Direction[] DefaultAxes() => new[] { new Direction(1, 0, 0), new Direction(0, 1, 0), new Direction(0, 0, 1) };
     }
@@ -91,7 +73,6 @@ namespace WelbeTor.Model.Model3D.Visual.Manipulators
     public class TranslationManipulator : Manipulator
     {
         private double _offset;
-        private double _pendingOffset;
 
         public TranslationManipulator()
         {
@@ -106,24 +87,10 @@ namespace WelbeTor.Model.Model3D.Visual.Manipulators
 
         public void SetAxis(Axis axis) => Axis = axis;
 
-        public void ResetOffset(double offset) => _offset = _pendingOffset = offset;
+        public void ResetOffset(double offset) => _offset = offset;
 
         public double GetCommitedOffset() => _offset;
-        public double GetPendingOffset() => _pendingOffset;
-
-        // Host side: the user drags the handle.
-        public void Enqueue(double offset)
-        {
-            _pendingOffset = offset;
-            OffsetEnqueued?.Invoke(this, EventArgs.Empty);
-        }
-
-        // Host side: the drag ends.
-        public void Commit()
-        {
-            _offset = _pendingOffset;
-            OffsetCommited?.Invoke(this, EventArgs.Empty);
-        }
+        public double GetPendingOffset() => _offset;
     }
 
     // Edits a length along an axis and a diameter around it; values are kept within their ranges.
@@ -191,11 +158,6 @@ namespace WelbeTor.Model.Model3D.Visual.Manipulators
             }
         }
 
-        private double _minLength = double.MinValue;
-        private double _maxLength = double.MaxValue;
-        private double _minDiameter = double.MinValue;
-        private double _maxDiameter = double.MaxValue;
-
         public LengthDiameterManipulator()
         {
         }
@@ -204,11 +166,8 @@ namespace WelbeTor.Model.Model3D.Visual.Manipulators
         public event EventHandler<ValueCommitedEventArgs> ValueCommited;
 
         public Axis Axis { get; private set; }
-        public Direction ReferenceDirection { get; private set; }
         public double Length { get; private set; }
         public double Diameter { get; private set; }
-        public double PendingLength { get; private set; }
-        public double PendingDiameter { get; private set; }
         public bool EnableLength { get; set; }
         public bool EnableDiameter { get; set; }
         public bool VisibleLength { get; set; }
@@ -219,48 +178,18 @@ namespace WelbeTor.Model.Model3D.Visual.Manipulators
         public void Initalize(Axis axis, Direction referenceDirection, double diameter, double length)
         {
             Axis = axis;
-            ReferenceDirection = referenceDirection;
-            Diameter = PendingDiameter = diameter;
-            Length = PendingLength = length;
+            Diameter = diameter;
+            Length = length;
         }
 
         public void SetRangeLength(double min, double max)
         {
-            _minLength = min;
-            _maxLength = max;
-            Length = PendingLength = Clamp(Length, min, max);
+            Length = Clamp(Length, min, max);
         }
 
         public void SetRangeDiameter(double min, double max)
         {
-            _minDiameter = min;
-            _maxDiameter = max;
-            Diameter = PendingDiameter = Clamp(Diameter, min, max);
-        }
-
-        // Host side: drag steps and the end of the drag, for the length or the diameter.
-        public void EnqueueLength(double value)
-        {
-            PendingLength = Clamp(value, _minLength, _maxLength);
-            ValueEnqueued?.Invoke(this, new LengthEnqueuedEventArgs(PendingLength));
-        }
-
-        public void EnqueueDiameter(double value)
-        {
-            PendingDiameter = Clamp(value, _minDiameter, _maxDiameter);
-            ValueEnqueued?.Invoke(this, new DiameterEnqueuedEventArgs(PendingDiameter));
-        }
-
-        public void CommitLength()
-        {
-            Length = PendingLength;
-            ValueCommited?.Invoke(this, new LengthCommitedEventArgs(new ValueParameter(Length)));
-        }
-
-        public void CommitDiameter()
-        {
-            Diameter = PendingDiameter;
-            ValueCommited?.Invoke(this, new DiameterCommitedEventArgs(new ValueParameter(Diameter)));
+            Diameter = Clamp(Diameter, min, max);
         }
 
         private static double Clamp(double value, double min, double max) => Math.Max(min, Math.Min(max, value));

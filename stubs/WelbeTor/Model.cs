@@ -93,12 +93,6 @@ namespace WelbeTor.Model
         public ModelObject GetAt(int index) => _objects[index];
         public void DeselectAll() => _objects.Clear();
         public void Deselect(ModelObject obj) => _objects.Remove(obj);
-
-        public void Select(ModelObject obj)
-        {
-            if (obj != null && !_objects.Contains(obj))
-                _objects.Add(obj);
-        }
     }
 
     public class SelectEventArgs : EventArgs
@@ -212,11 +206,10 @@ namespace WelbeTor.Model
         public IReadOnlyList<View> Views => _views.AsReadOnly();
         public View ActiveView { get; internal set; }
         public IReadOnlyList<ModelObject> Objects => _objects.AsReadOnly();
-        public IReadOnlyList<Plugin> AttachedPlugins => _plugins.AsReadOnly();
 
-        // Names given to BeginChanges, in order; ChangesDepth counts the transactions still open.
+        // Names given to BeginChanges, in order; _changesDepth counts the transactions still open.
         public IReadOnlyList<string> Transactions => _transactions.AsReadOnly();
-        public int ChangesDepth { get; private set; }
+        private int _changesDepth;
 
         public int RedrawCount { get; private set; }
         public int RegenerateCount { get; private set; }
@@ -236,15 +229,15 @@ namespace WelbeTor.Model
         public void BeginChanges(string name)
         {
             _transactions.Add(name);
-            ChangesDepth++;
+            _changesDepth++;
         }
 
         public void EndChanges()
         {
-            if (ChangesDepth == 0)
+            if (_changesDepth == 0)
                 return;
-            ChangesDepth--;
-            if (ChangesDepth == 0)
+            _changesDepth--;
+            if (_changesDepth == 0)
                 Changed = true;
         }
 

@@ -43,9 +43,10 @@ namespace WelbeTor.Model.Model3D
         // camera of its own, so without this nothing can be picked.
         public Func<FloatVector, FloatVector?> WorldToScreen { get; set; }
 
-        public int ZoomAllCount { get; private set; }
-
-        public void ZoomAll() => ZoomAllCount++;
+        // The stand-in has no camera to fit.
+        public void ZoomAll()
+        {
+        }
 
         // Returns the decoration when its position lies within tolerance pixels of (x, y), else null;
         // screenPoint receives the decoration's position in view pixels.
@@ -91,10 +92,11 @@ namespace WelbeTor.Model.Model3D
         {
         }
 
-        public bool IsPopup { get; private set; }
         public IReadOnlyList<MenuEntry> Items => _items.AsReadOnly();
 
-        public void CreatePopup() => IsPopup = true;
+        public void CreatePopup()
+        {
+        }
 
         public void Append(int id, string text, Plugin plugin) => Append(id, text, true, false, plugin);
 
@@ -108,18 +110,6 @@ namespace WelbeTor.Model.Model3D
             var subMenu = new Menu();
             _items.Add(new MenuEntry(0, text, true, false, null, subMenu));
             return subMenu;
-        }
-
-        // The entry with this command id, searched through the sub-menus too.
-        public MenuEntry Find(int id)
-        {
-            foreach (var item in _items)
-            {
-                var found = item.SubMenu != null ? item.SubMenu.Find(id) : item.Id == id ? item : null;
-                if (found != null)
-                    return found;
-            }
-            return null;
         }
 
         // One entry a line, sub-menus indented: "[x] 12 Text" (x = checked, - = disabled).
@@ -265,9 +255,6 @@ namespace WelbeTor.Model.Model3D
         internal void InvokeRead(Stream stream, int version) => Read(stream, version);
         internal void InvokeWrite(Stream stream) => Write(stream);
         internal bool InvokeMakeGeometry() => MakeGeometry();
-        internal bool InvokeOnCommand(int commandId, View view) => OnCommand(commandId, view);
-        internal bool InvokeGetContextMenu(Menu menu) => GetContextMenu(menu);
-        internal PropertyChange InvokeEditProperties() => EditProperties();
         internal void InvokeGetPropList(PropertyArray list) => GetPropList(list);
         internal string InvokeGetTextProp(string name) => GetTextProp(name);
         internal ProxyObject InvokeClone(IntPtr ownerHandle) => Clone(ownerHandle);

@@ -137,18 +137,6 @@ namespace WelbeTor
         public int FilterId { get; }
     }
 
-    public class Toolbar
-    {
-        internal Toolbar(string caption, int[] commandIds)
-        {
-            Caption = caption;
-            CommandIds = commandIds.ToList().AsReadOnly();
-        }
-
-        public string Caption { get; }
-        public IReadOnlyList<int> CommandIds { get; }
-    }
-
     public class SubMenu
     {
         internal SubMenu(Menu menu, string caption, int position)
@@ -161,22 +149,6 @@ namespace WelbeTor
         public Menu Menu { get; }
         public string Caption { get; }
         public int Position { get; }
-    }
-
-    public class MainBarPanel
-    {
-        internal MainBarPanel(string caption, int[] commandIds, Guid tabId, bool ownTab)
-        {
-            Caption = caption;
-            CommandIds = commandIds.ToList().AsReadOnly();
-            TabId = tabId;
-            OwnTab = ownTab;
-        }
-
-        public string Caption { get; }
-        public IReadOnlyList<int> CommandIds { get; }
-        public Guid TabId { get; }
-        public bool OwnTab { get; }
     }
 
     public abstract class PluginFactory
@@ -194,9 +166,7 @@ namespace WelbeTor
     {
         private readonly Dictionary<int, CommandParameters> _commands = new Dictionary<int, CommandParameters>();
         private readonly Dictionary<int, string> _objectCommands = new Dictionary<int, string>();
-        private readonly List<Toolbar> _toolbars = new List<Toolbar>();
         private readonly List<SubMenu> _subMenus = new List<SubMenu>();
-        private readonly List<MainBarPanel> _panels = new List<MainBarPanel>();
         private readonly Dictionary<int, System.Drawing.Icon> _objectTypeIcons = new Dictionary<int, System.Drawing.Icon>();
 
         protected Plugin(PluginFactory factory)
@@ -210,9 +180,7 @@ namespace WelbeTor
         // What the plug-in has registered with the host.
         public IReadOnlyDictionary<int, CommandParameters> RegisteredCommands => _commands;
         public IReadOnlyDictionary<int, string> RegisteredObjectCommands => _objectCommands;
-        public IReadOnlyList<Toolbar> RegisteredToolbars => _toolbars.AsReadOnly();
         public IReadOnlyList<SubMenu> RegisteredSubMenus => _subMenus.AsReadOnly();
-        public IReadOnlyList<MainBarPanel> RegisteredMainBarPanels => _panels.AsReadOnly();
         public IReadOnlyDictionary<int, System.Drawing.Icon> RegisteredObjectTypeIcons => _objectTypeIcons;
 
         protected void RegisterCommand(int id, CommandParameters parameters) => _commands[id] = parameters;
@@ -221,16 +189,18 @@ namespace WelbeTor
 
         protected void RegisterObjectTypeIcon(int iconId, System.Drawing.Icon icon) => _objectTypeIcons[iconId] = icon;
 
-        protected void CreateToolbar(string caption, int[] commandIds) => _toolbars.Add(new Toolbar(caption, commandIds));
+        // The stand-in shows no toolbars.
+        protected void CreateToolbar(string caption, int[] commandIds)
+        {
+        }
 
         // Adds the plug-in's menu under the application menu at the given position.
         protected void CreateSubMenu(Menu menu, string caption, int position) => _subMenus.Add(new SubMenu(menu, caption, position));
 
         // Adds a ribbon panel (one group) to the main window's tab with the given GUID, making the
-        // tab when it is missing. ownTab is kept with the panel as given.
+        // tab when it is missing.
         protected void CreateMainBarPanel(string caption, int[] commandIds, Guid tabId, bool ownTab)
         {
-            _panels.Add(new MainBarPanel(caption, commandIds, tabId, ownTab));
             RibbonTab tab = Application.ActiveMainWindow.RibbonBar.GetOrAddTab(tabId, caption);
             tab.AddGroup(caption, commandIds);
         }
@@ -324,14 +294,11 @@ namespace WelbeTor
         internal void InvokeDocumentOpen(DocumentEventArgs args) => DocumentOpenEventHandler(args);
         internal void InvokeRestoreDocumentWindows(DocumentEventArgs args) => RestoreDocumentWindowsHandler(args);
         internal void InvokeSavingDocument(DocumentEventArgs args) => SavingDocumentEventHandler(args);
-        internal void InvokeClosingDocument(DocumentEventArgs args) => ClosingDocumentEventHandler(args);
         internal void InvokeDocumentRegenerated(RegenerateDocumentEventArgs args) => DocumentRegeneratedEventHandler(args);
         internal void InvokeViewCreated(ViewEventArgs args) => ViewCreatedEventHandler(args);
-        internal void InvokeViewActivated(ViewEventArgs args) => ViewActivatedEventHandler(args);
         internal void InvokeDestroyingView(ViewEventArgs args) => DestroyingViewEventHandler(args);
         internal void InvokeObjectChanged(ObjectEventArgs args) => ObjectChangedEventHandler(args);
         internal void InvokeDeletingObject(ObjectEventArgs args) => DeletingObjectEventHandler(args);
-        internal void InvokeTrackingContextPopupMenu(TrackingContextPopupMenuEventArgs args) => TrackingContextPopupMenuEventHandler(args);
         internal void InvokeShowingImportDialog(ShowingImportExportDialogEventArgs args) => ShowingImportDialogEventHandler(args);
         internal void InvokeImportDialogShown(ImportExportDialogShownEventArgs args) => ImportDialogShownEventHandler(args);
     }
