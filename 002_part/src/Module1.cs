@@ -17,7 +17,7 @@ internal unsafe partial class Module1
     {
         try
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(subKeyPath, false);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(subKeyPath, false);
             if (key == null)
             {
                 return false;
