@@ -109,9 +109,9 @@ namespace PointCloud.Tests
                 circle.Radius = 40;
                 Assert.True(ClippingRegionPreviewRules.IsEffectiveForRender(inverted));
 
-                // The factory's screen shapes start with a zero view-projection; the preview gives
-                // every screen shape in the tree the view's own before the render gets it.
-                Assert.Equal(0f, circle.ViewProjection.M44);
+                // The factory's screen shapes start with an identity view-projection; the preview
+                // gives every screen shape in the tree the view's own before the render gets it.
+                Assert.Equal(new Matrix4f { M11 = 1, M22 = 1, M33 = 1, M44 = 1 }, circle.ViewProjection);
                 ScreenClippingRegionHelper.SyncScreenRegions(new UnionClippingRegion(new ClippingRegion[] { intersection }), render, view);
                 Viewport viewport = null;
                 Matrix4f viewProjection = default(Matrix4f);

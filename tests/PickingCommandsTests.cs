@@ -161,10 +161,10 @@ namespace PointCloud.Tests
         [MemberData(nameof(FitMethods))]
         public void EachFitMethodGivesTheNormalOfThePlaneThePointsLieOn(SeveralPointsPlaneFitMethod method)
         {
-            // Exactly on the tilted plane; a symmetric square and three points on z = 0; a 4x3 grid
-            // on z = 0 with millimetre noise.
+            // Exactly on the tilted plane; a symmetric square taken crosswise and three points on
+            // z = 0; a 4x3 grid on z = 0 with millimetre noise.
             AssertFit(method, TiltedNormal, 1e-9, P(0, 0, 1), P(2, 0, 2), P(0, 2, 1.4), P(2, 2, 2.4), P(1, 3, 2.1));
-            AssertFit(method, new[] { 0, 0, 1.0 }, 1e-9, P(-1, -1, 0), P(1, -1, 0), P(1, 1, 0), P(-1, 1, 0));
+            AssertFit(method, new[] { 0, 0, 1.0 }, 1e-9, P(-1, -1, 0), P(1, 1, 0), P(1, -1, 0), P(-1, 1, 0));
             AssertFit(method, new[] { 0, 0, 1.0 }, 1e-9, P(0, 0, 0), P(1, 0, 0), P(0, 1, 0));
             Point3D[] grid = (from i in Enumerable.Range(0, 4)
                               from j in Enumerable.Range(0, 3)

@@ -33,25 +33,43 @@ namespace PointCloud.Tests
             return file;
         }
 
-        [Fact]
-        public void ConvertTurnsAPlainPointsFileIntoAFolderAndAnObjectNamedFromItsMetadata()
+        /// <param name="subfolder">A folder the user makes inside the suggested one and picks.</param>
+        [Theory]
+        [InlineData("")]
+        [InlineData("sub")]
+        public void ConvertTurnsAPlainPointsFileIntoAFolderAndAnObjectNamedFromItsMetadata(string subfolder)
         {
             using (var host = new PluginHost())
             {
-                Document document = host.NewSavedDocument();
+                // Mono's folder tree selects folders under the user's home folder, so the drawing
+                // (beside which the suggested folder is made) is saved there.
+                string drawings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "pointcloud-tests-" + Guid.NewGuid().ToString("N"));
+                Document document = Host.NewDocument();
+                Host.SaveDocument(document, Path.Combine(Directory.CreateDirectory(drawings).FullName, "drawing.wbt"));
                 string scan = Scan(host, "hall.txt");
+                string folder = Path.Combine(drawings, "hall", subfolder);
+                try
+                {
+                    using (AnswerDialogs(Ok(scan), dialog =>
+                    {
+                        Forms.TreeView tree = dialog.Controls.OfType<Forms.TreeView>().Single();
+                        tree.GetType().GetProperty("SelectedPath").SetValue(tree, Directory.CreateDirectory(folder).FullName);
+                        Ok()(dialog);
+                    }))
+                        host.RunCommand(document, Commands.Convert);
 
-                using (AnswerDialogs(Ok(scan), Ok()))
-                    host.RunCommand(document, Commands.Convert);
-
-                ExternalOperation operation = Assert.Single(Clouds(document));
-                Assert.Equal("hall", operation.Name);
-                Assert.Equal("hall", ((PointCloudObject)operation.ConstObject).Data.Folder);
-                string folder = Path.Combine(host.Folder, "hall");
-                Assert.Equal(new[] { "metadata.json", "points.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
-                Assert.Empty(Directory.GetDirectories(folder));
-                Assert.Equal(new[] { Resources.IDS_CreatePointCloudObject }, document.Transactions);
-                Assert.Empty(document.Diagnostics);
+                    ExternalOperation operation = Assert.Single(Clouds(document));
+                    Assert.Equal("hall", operation.Name);
+                    Assert.Equal(Path.Combine("hall", subfolder), ((PointCloudObject)operation.ConstObject).Data.Folder);
+                    Assert.Equal(new[] { "metadata.json", "points.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
+                    Assert.Empty(Directory.GetDirectories(folder));
+                    Assert.Equal(new[] { Resources.IDS_CreatePointCloudObject }, document.Transactions);
+                    Assert.Empty(document.Diagnostics);
+                }
+                finally
+                {
+                    Directory.Delete(drawings, true);
+                }
             }
         }
 

@@ -816,8 +816,8 @@ namespace WELBETOR.Plugins.PointCloud
                 // WM_MOUSEMOVE packs client coordinates as signed 16-bit halves of lParam; the
                 // short casts keep negative values when the cursor is left of or above a child
                 // window, e.g. low word 0xFFF6 gives -10.
-                x = (short)(lParam.ToInt32() & 0xFFFF);
-                y = (short)((lParam.ToInt32() >> 16) & 0xFFFF);
+                x = (short)(lParam.ToInt64() & 0xFFFF);
+                y = (short)((lParam.ToInt64() >> 16) & 0xFFFF);
 
                 if (messageHwnd == _viewHwnd)
                     return true;

@@ -38,14 +38,15 @@ namespace WELBETOR.Plugins.PointCloud
 
     public override void OnExit(ExitEventArgs e)
     {
+      // Only clear the static slot if no newer command has already taken it. Cleared before
+      // restoring, so rebuilds from now on show the stored classes instead of the panel's edits.
+      if (ReferenceEquals(_activeInstance, this))
+        _activeInstance = null;
+
       // کاربر با Esc از فرمان خارج شده؛ ویرایش‌های موقت همه پاک‌پوش‌های باز
       // باید به حالت ذخیره‌شده برگردند.
       if (!_changesCommitted)
         RestoreStoredClassification();
-
-      // Only clear the static slot if no newer command has already taken it.
-      if (ReferenceEquals(_activeInstance, this))
-        _activeInstance = null;
 
       base.OnExit(e);
     }

@@ -218,7 +218,7 @@ namespace WELBETOR.Plugins.PointCloud
             return region.Center.X == 50.0f && region.Center.Y == 50.0f && region.Radius == 25.0f;
         }
 
-        private static readonly Matrix4f IdentityMatrix = default(Matrix4f);
+        private static readonly Matrix4f IdentityMatrix = new Matrix4f { M11 = 1, M22 = 1, M33 = 1, M44 = 1 };
 
         private static bool IsZeroVector(Vector3f vector)
         {

@@ -84,13 +84,14 @@ namespace WELBETOR.Plugins.PointCloud
                 if (eye == null)
                     return false;
 
-                direction = CylindricalClipManipulatorMath.Normalize(new Vector3f(
+                Vector3f toEye = new Vector3f(
                     (float)(eye.X - targetCenter.X),
                     (float)(eye.Y - targetCenter.Y),
-                    (float)(eye.Z - targetCenter.Z)));
+                    (float)(eye.Z - targetCenter.Z));
+                direction = CylindricalClipManipulatorMath.Normalize(toEye);
                 // False when eye and target coincide, because Normalize then returns the +Z
                 // fallback rather than a real direction.
-                return CylindricalClipManipulatorMath.Length(direction) > 1e-6f;
+                return CylindricalClipManipulatorMath.Length(toEye) > 1e-6f;
             }
             catch
             {

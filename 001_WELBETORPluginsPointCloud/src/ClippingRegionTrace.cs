@@ -454,13 +454,14 @@ namespace WELBETOR.Plugins.PointCloud
 
         /// <summary>
         /// Drops the timestamp, tag, index and name before the first "min=(" so only coordinates
-        /// are compared. Names after the first region still take part in the comparison.
+        /// are compared; a line without boxes keeps only what follows its tag. Names after the
+        /// first region still take part in the comparison.
         /// </summary>
         private static string NormalizeCoordsLine(string line)
         {
             int idx = line.IndexOf("min=(", StringComparison.Ordinal);
             if (idx < 0)
-                return line;
+                return line.Substring(line.LastIndexOf(']') + 1);
             return line.Substring(idx);
         }
 

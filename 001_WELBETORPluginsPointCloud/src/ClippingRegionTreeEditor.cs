@@ -340,9 +340,13 @@ namespace WELBETOR.Plugins.PointCloud {
 				return null;
 
 			// Removal skips composite collapse, otherwise a boolean left with one operand could be
-			// promoted away and the saved index would no longer point at the right slot.
+			// promoted away and the saved index would no longer point at the right slot. It still
+			// prunes empty boolean siblings, so the slot is counted again from the earlier
+			// siblings that remain.
+			List<ClippingRegionTreeItem> earlierSiblings = oldParent.Children.Take(index).ToList();
 			if (!RemoveFromParentWithoutCleanup(item))
 				return null;
+			index = earlierSiblings.Count(oldParent.Children.Contains);
 
 			ClippingRegion concreteBoolean = ClippingRegionFactory.Create(kind);
 			UnionClippingRegion union = concreteBoolean as UnionClippingRegion;

@@ -362,8 +362,8 @@ namespace WELBETOR.Plugins.PointCloud
 
         /// <summary>
         /// Keeps the preview from degenerating. An axis shorter than 1e-6 is stretched to 1e-6
-        /// along the current direction, and the radius is floored at 1e-6. Does nothing unless all
-        /// three preview values are set.
+        /// along the axis the drag started from, and the radius is floored at 1e-6. Does nothing
+        /// unless all three preview values are set.
         /// </summary>
         private void NormalizePreviewState()
         {
@@ -376,7 +376,7 @@ namespace WELBETOR.Plugins.PointCloud
             Vector3f end = _previewEnd.Value;
             if (CylindricalClipManipulatorMath.Length(CylindricalClipManipulatorMath.Subtract(end, start)) < 1e-6f)
             {
-                Vector3f axis = GetAxisDirection(start, end);
+                Vector3f axis = GetAxisDirection(_dragBaseStart, _dragBaseEnd);
                 end = CylindricalClipManipulatorMath.Add(start, CylindricalClipManipulatorMath.Scale(axis, 1e-6f));
             }
 

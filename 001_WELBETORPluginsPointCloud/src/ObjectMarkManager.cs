@@ -29,10 +29,10 @@ namespace WELBETOR.Plugins.PointCloud
         private void Highlight(uint id, bool distinct)
         {
             // An id that is already selected is not highlighted, so the selected style wins.
-            if (_highlighted.Contains(id)) return;
             if (_selected.Contains(id)) return;
             // When distinct is true, at most one id stays highlighted.
             if (distinct) _highlighted.Clear();
+            if (_highlighted.Contains(id)) return;
             _highlighted.Add(id);
         }
 

@@ -281,18 +281,17 @@ namespace WELBETOR.Plugins.PointCloud
             // Auto-scroll to bottom when a new item is added
             if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add && _selectedPlanes != null && _selectedPlanes.Count > 0)
             {
+                // As in the point list, the last item is read here and captured, so a queued call
+                // still has its plane when the list is cleared meanwhile.
+                var last = _selectedPlanes[_selectedPlanes.Count - 1];
                 if (Dispatcher.CheckAccess())
                 {
-                    var last = _selectedPlanes[_selectedPlanes.Count - 1];
                     PlanesListView.ScrollIntoView(last);
                 }
                 else
                 {
-                    // Unlike the point list, the last item is read when the queued call runs, so
-                    // the plane scrolled to is the one last at that time.
                     Dispatcher.BeginInvoke((Action)(() =>
                     {
-                        var last = _selectedPlanes[_selectedPlanes.Count - 1];
                         PlanesListView.ScrollIntoView(last);
                     }), System.Windows.Threading.DispatcherPriority.Normal);
                 }

@@ -205,6 +205,8 @@ namespace WELBETOR.Plugins.PointCloud
                         Render.Mode = null;
                         Session.RemoveGLRender(view3D, Render);
                     }
+                    View.Document?.Redraw();
+                    return true;
                 }
                 else if (CommandID == (int)ObjectCommands.ExportPoints)
                 {
@@ -452,12 +454,14 @@ namespace WELBETOR.Plugins.PointCloud
 
             foreach (RenderWrapper oldRender in oldRenders)
             {
-                // Renders whose view no longer exists in the document are dropped and never
-                // disposed here.
+                // Renders whose view no longer exists in the document are dropped and disposed.
                 if (oldRender == null || string.IsNullOrEmpty(oldRender.ID))
                     continue;
                 if (!viewsByRenderId.TryGetValue(oldRender.ID, out View3D view3D))
+                {
+                    oldRender.Dispose();
                     continue;
+                }
 
                 bool hadGlRender = Session.HasGLRender(view3D, oldRender);
                 if (hadGlRender)

@@ -379,7 +379,7 @@ namespace WELBETOR.Plugins.PointCloud
             Type proxyType = typeof(PointCloudPlugin);
             // Icons are embedded resources named "<namespace>.Resources.<name>.ico". Unlike
             // ResourceManager lookups, this is a manifest resource stream.
-            Stream resource = proxyType.Assembly.GetManifestResourceStream($"{proxyType.Namespace}.Resources.{name}.ico");
+            using Stream resource = proxyType.Assembly.GetManifestResourceStream($"{proxyType.Namespace}.Resources.{name}.ico");
             return new Icon(resource);
         }
 
@@ -589,7 +589,7 @@ namespace WELBETOR.Plugins.PointCloud
 
         private void OnConvert(Document document, CommandInfo info)
         {
-            OpenFileDialog fdlg = new OpenFileDialog
+            using OpenFileDialog fdlg = new OpenFileDialog
                                  {
                                      Filter = Resources.IDS_OpenFileDialog_Filter,
                                      Multiselect = false

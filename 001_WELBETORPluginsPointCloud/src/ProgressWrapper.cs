@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using WelbeTor;
 
@@ -82,10 +83,9 @@ namespace WELBETOR.Plugins.PointCloud
 
                                     // Обновляем только если прогресс увеличился
                                     int stepsNeeded = targetProgress - lastProgressValue;
-                                    // At most 10 steps per tick, but lastProgressValue records the
-                                    // full target. For example, a jump from 0 to 35 draws 10 steps
-                                    // and stores 35, so the drawn bar can fall behind the stored
-                                    // value.
+                                    // At most 10 steps per tick, and lastProgressValue records only
+                                    // the steps drawn. For example, a jump from 0 to 35 draws 10
+                                    // steps and stores 10; later ticks draw the rest.
                                     if (stepsNeeded > 0)
                                     {
                                         // Делаем несколько шагов до достижения целевого значения (максимум 10 за раз)
@@ -95,7 +95,7 @@ namespace WELBETOR.Plugins.PointCloud
                                             statusBar.StepProgress();
                                             statusBar.LockProgress();
                                         }
-                                        lastProgressValue = Math.Min(lastProgressValue + stepsNeeded, 100);
+                                        lastProgressValue = Math.Min(lastProgressValue + Math.Min(stepsNeeded, 10), 100);
                                     }
                                 }
                                 else
@@ -154,7 +154,7 @@ namespace WELBETOR.Plugins.PointCloud
 
                 // Перебрасываем исключение, если оно было
                 if (operationException != null)
-                    throw operationException;
+                    ExceptionDispatchInfo.Capture(operationException).Throw();
             }
             finally
             {

@@ -35,11 +35,11 @@ namespace WELBETOR.Plugins.PointCloud
             UpdateProjections();
         }
 
-        private List<Projection> Projections { get; set; }
+        private List<Projection> Projections { get; set; } = new List<Projection>();
 
         /// <summary>
         /// Only the front workplane is projected; nothing is built when either the view or the
-        /// point cloud is missing, leaving Projections null.
+        /// point cloud is missing, leaving Projections empty.
         /// </summary>
         private void UpdateProjections()
         {
@@ -181,8 +181,7 @@ namespace WELBETOR.Plugins.PointCloud
 
             ProgressWrapper.ExecuteWithProgress(() =>
             {
-                // Projections is null if the constructor found no view or point cloud, so this
-                // loop would then throw.
+                // Projections is empty if the constructor found no view or point cloud.
                 foreach (var projection in Projections)
                 {
                     projection.CreateProjection();

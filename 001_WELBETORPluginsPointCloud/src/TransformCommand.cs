@@ -706,7 +706,8 @@ namespace WELBETOR.Plugins.PointCloud
             // Save original state for undo on Cancel (for the new object)
             SaveOriginalState();
             
-            // Get render for active view
+            // Get render for active view; none outside a 3D view
+            Render = null;
             var view3D = Document.ActiveView as View3D;
             if (view3D != null)
             {

@@ -24,7 +24,7 @@ namespace WELBETOR.Plugins.PointCloud
             Type type = typeof(Utils);
             // The manifest name must match the default namespace plus the Resources folder; an
             // unmatched name gives a null stream and the Icon constructor throws.
-            Stream stream = type.Assembly.GetManifestResourceStream($"WELBETOR.Plugins.PointCloud.Resources.{name}.ico");
+            using Stream stream = type.Assembly.GetManifestResourceStream($"WELBETOR.Plugins.PointCloud.Resources.{name}.ico");
 
             return new Icon(new System.Drawing.Icon(stream, width, height));
         }
@@ -239,15 +239,18 @@ namespace WELBETOR.Plugins.PointCloud
                 if (!IsDirectoryEmpty(outputFolderPath))
                 {
                     AlertUtils.ShowError(targetDoc, string.Format(Properties.Resources.IDS_Error_SelectedFolderNotEmptyFormat, outputFolderPath));
-                    Directory.Delete(temporaryFolder);
+                    if (IsDirectoryEmpty(temporaryFolder))
+                        Directory.Delete(temporaryFolder);
                     return null;
                 }
 
                 // Comparison ignores case because Windows paths do; the placeholder is removed
-                // only when another folder was chosen.
+                // only when another folder was chosen, and kept when the user made that folder
+                // inside it.
                 if (string.Compare(outputFolderPath, temporaryFolder, true) != 0)
                 {
-                    Directory.Delete(temporaryFolder);
+                    if (IsDirectoryEmpty(temporaryFolder))
+                        Directory.Delete(temporaryFolder);
                     Directory.CreateDirectory(outputFolderPath);
                 }
 
