@@ -129,8 +129,8 @@ namespace WELBETOR.Plugins.PointCloud
                     break;
 
                 case StandardWorkplane.StandardType.Back:
-                    normal = new Geometry.Direction(1.0, 0.0, 0.0);
-                    axis   = new Geometry.Direction(0.0, -1.0, 0.0);
+                    normal = new Geometry.Direction(0.0, 1.0, 0.0);
+                    axis   = new Geometry.Direction(-1.0, 0.0, 0.0);
                     break;
 
                 case StandardWorkplane.StandardType.Right:
