@@ -284,21 +284,21 @@ namespace WELBETOR.Plugins.PointCloud
 			// The face resize changes only the half-extent on the dragged axis while the center
 			// stays at the drag-base center, so both opposite faces move together; e.g.
 			// half-extent 2 and delta 0.5 gives half-extent 2.5, widening the box by 1 in total.
-			var min = _dragBaseHalfExtents;
+			var halfExtents = _dragBaseHalfExtents;
 			switch (face)
 			{
 				case BoxFace.NegativeX: case BoxFace.PositiveX:
 					// Clamping to MinHalfExtent keeps a shrinking drag from collapsing or
 					// inverting the box; a delta of -3 on a half-extent of 2 yields 1e-06 rather
 					// than -1.
-					min.X = (float)Math.Max(_dragBaseHalfExtents.X + delta, MinHalfExtent); break;
+					halfExtents.X = (float)Math.Max(_dragBaseHalfExtents.X + delta, MinHalfExtent); break;
 				case BoxFace.NegativeY: case BoxFace.PositiveY:
-					min.Y = (float)Math.Max(_dragBaseHalfExtents.Y + delta, MinHalfExtent); break;
+					halfExtents.Y = (float)Math.Max(_dragBaseHalfExtents.Y + delta, MinHalfExtent); break;
 				case BoxFace.NegativeZ: case BoxFace.PositiveZ:
-					min.Z = (float)Math.Max(_dragBaseHalfExtents.Z + delta, MinHalfExtent); break;
+					halfExtents.Z = (float)Math.Max(_dragBaseHalfExtents.Z + delta, MinHalfExtent); break;
 			}
 
-			SetPreviewBounds(_dragBaseCenter, min);
+			SetPreviewBounds(_dragBaseCenter, halfExtents);
 			UpdateWireframeDecorations();
 
 			if (commit)
