@@ -328,7 +328,7 @@ namespace WELBETOR.Plugins.PointCloud
                 // The handle reports a diameter in model units; the region stores a radius in
                 // world units. For example, a diameter of 0.5 world units gives a radius of 0.25.
                 // The radius is floored at 1e-6.
-                _previewRadius = Math.Max(worldDiameter * 0.5f, 1e-6f);
+                _previewRadius = Math.Max(worldDiameter * 0.5f, CylindricalClipManipulatorMath.MinRadius);
             }
 
             NormalizePreviewState();
@@ -374,15 +374,15 @@ namespace WELBETOR.Plugins.PointCloud
 
             Vector3f start = _previewStart.Value;
             Vector3f end = _previewEnd.Value;
-            if (CylindricalClipManipulatorMath.Length(CylindricalClipManipulatorMath.Subtract(end, start)) < 1e-6f)
+            if (CylindricalClipManipulatorMath.Length(CylindricalClipManipulatorMath.Subtract(end, start)) < CylindricalClipManipulatorMath.MinAxisLength)
             {
                 Vector3f axis = GetAxisDirection(_dragBaseStart, _dragBaseEnd);
-                end = CylindricalClipManipulatorMath.Add(start, CylindricalClipManipulatorMath.Scale(axis, 1e-6f));
+                end = CylindricalClipManipulatorMath.Add(start, CylindricalClipManipulatorMath.Scale(axis, CylindricalClipManipulatorMath.MinAxisLength));
             }
 
             _previewStart = start;
             _previewEnd = end;
-            _previewRadius = Math.Max(_previewRadius.Value, 1e-6f);
+            _previewRadius = Math.Max(_previewRadius.Value, CylindricalClipManipulatorMath.MinRadius);
         }
 
         private void ApplyPreviewToRegion()
@@ -485,7 +485,7 @@ namespace WELBETOR.Plugins.PointCloud
                     modelLength);
                 // The minimum length is 1e-6 and the minimum diameter is 2e-6, matching the
                 // world-unit floors that NormalizePreviewState applies to length and radius.
-                _sizeManipulator.SetRangeLength(ClippingRegionManipulatorViewHelper.ConvertWorldToModelUnits(1e-6f, _context?.Document), double.MaxValue);
+                _sizeManipulator.SetRangeLength(ClippingRegionManipulatorViewHelper.ConvertWorldToModelUnits(CylindricalClipManipulatorMath.MinAxisLength, _context?.Document), double.MaxValue);
                 _sizeManipulator.SetRangeDiameter(ClippingRegionManipulatorViewHelper.ConvertWorldToModelUnits(2e-6f, _context?.Document), double.MaxValue);
             }
             catch
@@ -535,29 +535,29 @@ namespace WELBETOR.Plugins.PointCloud
             CylindricalClipManipulatorMath.BuildOrthonormalBasis(axis, out xAxis, out yAxis);
 
             // Each end cap is drawn as a 24-segment ring, with points spaced 15 degrees apart.
-            FloatVector[] ringStart = new FloatVector[24];
-            FloatVector[] ringEnd = new FloatVector[24];
+            FloatVector[] ringStart = new FloatVector[CylindricalClipManipulatorMath.CircleSegments];
+            FloatVector[] ringEnd = new FloatVector[CylindricalClipManipulatorMath.CircleSegments];
 
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < CylindricalClipManipulatorMath.CircleSegments; i++)
             {
-                float angle = (float)(2.0 * Math.PI * i / 24.0);
+                float angle = (float)(2.0 * Math.PI * i / CylindricalClipManipulatorMath.CircleSegments);
                 ringStart[i] = ClippingRegionManipulatorViewHelper.ToFloatVector(
                     CylindricalClipManipulatorMath.PointOnCircle(start, xAxis, yAxis, radius, angle));
                 ringEnd[i] = ClippingRegionManipulatorViewHelper.ToFloatVector(
                     CylindricalClipManipulatorMath.PointOnCircle(end, xAxis, yAxis, radius, angle));
             }
 
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < CylindricalClipManipulatorMath.CircleSegments; i++)
             {
                 // Wraps around so that the last segment closes each ring back to point 0.
-                int next = (i + 1) % 24;
+                int next = (i + 1) % CylindricalClipManipulatorMath.CircleSegments;
                 ClippingRegionManipulatorViewHelper.CreateWireframeLine(_decorationManager, ringStart[i], ringStart[next], Color.Gold, 2f);
                 ClippingRegionManipulatorViewHelper.CreateWireframeLine(_decorationManager, ringEnd[i], ringEnd[next], Color.Gold, 2f);
             }
 
             // Stepping by 6 draws four side lines, at 0, 90, 180 and 270 degrees, joining the two
             // rings.
-            for (int i = 0; i < 24; i += 6)
+            for (int i = 0; i < CylindricalClipManipulatorMath.CircleSegments; i += 6)
             {
                 ClippingRegionManipulatorViewHelper.CreateWireframeLine(_decorationManager, ringStart[i], ringEnd[i], Color.White);
             }
