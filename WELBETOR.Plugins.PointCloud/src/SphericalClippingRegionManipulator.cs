@@ -226,7 +226,7 @@ namespace WELBETOR.Plugins.PointCloud
             // The manipulator works in diameter and model units, while the region stores a radius
             // in world units. The radius is floored at 1e-6, so a zero or missing value, as when a
             // commit arrives with no parameter, still leaves a positive radius.
-            _previewRadius = Math.Max(worldDiameter * 0.5f, 1e-06f);
+            _previewRadius = Math.Max(worldDiameter * 0.5f, CylindricalClipManipulatorMath.MinRadius);
             NormalizePreviewState();
             // The diameter handle is placed again during the drag so it stays on the preview
             // sphere facing the camera.
@@ -337,7 +337,7 @@ namespace WELBETOR.Plugins.PointCloud
             if (!_previewCenter.HasValue || !_previewRadius.HasValue)
                 return;
 
-            _previewRadius = Math.Max(_previewRadius.Value, 1e-06f);
+            _previewRadius = Math.Max(_previewRadius.Value, CylindricalClipManipulatorMath.MinRadius);
         }
 
         private void ApplyPreviewToRegion()
@@ -445,7 +445,7 @@ namespace WELBETOR.Plugins.PointCloud
                 // Length is pinned to a single value because only the diameter is edited.
                 _diameterManipulator.SetRangeLength(minModelValue, minModelValue);
                 _diameterManipulator.SetRangeDiameter(
-                    ClippingRegionManipulatorViewHelper.ConvertWorldToModelUnits(2e-06f, _context?.Document),
+                    ClippingRegionManipulatorViewHelper.ConvertWorldToModelUnits(minWorldDiameter, _context?.Document),
                     double.MaxValue);
                 _diameterManipulator.EnableLength = false;
                 _diameterManipulator.EnableDiameter = true;
