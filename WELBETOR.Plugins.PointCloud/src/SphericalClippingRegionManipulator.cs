@@ -429,16 +429,16 @@ namespace WELBETOR.Plugins.PointCloud
             Vector3f manipulatorOriginWorld = CylindricalClipManipulatorMath.Add(center, CylindricalClipManipulatorMath.Scale(viewDirection, minWorldDiameter * 0.5f));
             Point3D manipulatorOrigin = CylindricalClipManipulatorMath.ToPoint3D(manipulatorOriginWorld);
 
-            Vector3f axisDirection;
-            Vector3f diameterReferenceDirection;
-            CylindricalClipManipulatorMath.BuildOrthonormalBasis(viewDirection, out axisDirection, out diameterReferenceDirection);
+            Vector3f referenceDirection;
+            Vector3f crossDirection;
+            CylindricalClipManipulatorMath.BuildOrthonormalBasis(viewDirection, out referenceDirection, out crossDirection);
 
             try
             {
                 _ignoreManipulatorEvents = true;
                 _diameterManipulator.Initalize(
                     new Axis(manipulatorOrigin, CylindricalClipManipulatorMath.ToDirection(viewDirection)),
-                    CylindricalClipManipulatorMath.ToDirection(axisDirection),
+                    CylindricalClipManipulatorMath.ToDirection(referenceDirection),
                     initialModelDiameter,
                     minModelValue);
 
