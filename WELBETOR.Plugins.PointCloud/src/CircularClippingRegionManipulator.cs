@@ -629,8 +629,8 @@ namespace WELBETOR.Plugins.PointCloud
 
             // Clamped to a tiny positive value so the circle geometry never gets a zero or
             // negative radius.
-            if (worldRadius < 1e-6f)
-                worldRadius = 1e-6f;
+            if (worldRadius < CylindricalClipManipulatorMath.MinRadius)
+                worldRadius = CylindricalClipManipulatorMath.MinRadius;
 
             return true;
         }
@@ -648,7 +648,7 @@ namespace WELBETOR.Plugins.PointCloud
             if (_worldUnitsPerPixel.HasValue)
             {
                 worldRadius = screenPixels * _worldUnitsPerPixel.Value;
-                return worldRadius >= 1e-6f;
+                return worldRadius >= CylindricalClipManipulatorMath.MinRadius;
             }
 
             if (!TryGetWorldCenterGeometry(center, out Vector3f worldCenter, out Vector3f planeNormal))
@@ -672,7 +672,7 @@ namespace WELBETOR.Plugins.PointCloud
 
             worldRadius = CylindricalClipManipulatorMath.Length(
                 CylindricalClipManipulatorMath.Subtract(edgeWorld, worldCenter));
-            return worldRadius >= 1e-6f;
+            return worldRadius >= CylindricalClipManipulatorMath.MinRadius;
         }
 
         private bool TryGetRadiusEdgeScreenPoint(Vector2f center, float radius, out Vector2f edgeScreen)
