@@ -495,11 +495,11 @@ namespace WELBETOR.Plugins.PointCloud
             // The manipulator reports absolute positions, so the offset from the origin recorded
             // at the last reset is added to the drag base. Example: origin (1,2,3), pending
             // (1.5,2,3) moves the axis point by (0.5,0,0).
-            Vector3f newPoint = new Vector3f(
+            Vector3f deltaMeters = new Vector3f(
                 (float)(pos.X - _axisManipulatorOriginMeters.X),
                 (float)(pos.Y - _axisManipulatorOriginMeters.Y),
                 (float)(pos.Z - _axisManipulatorOriginMeters.Z));
-            _previewPoint = CylindricalClipManipulatorMath.Add(_dragBasePoint, newPoint);
+            _previewPoint = CylindricalClipManipulatorMath.Add(_dragBasePoint, deltaMeters);
 
             // Index 2 asks for the manipulator's Z axis, which ResetAxisManipulator sets to the
             // cylinder direction.
