@@ -91,7 +91,7 @@ namespace WELBETOR.Plugins.PointCloud
                 direction = CylindricalClipManipulatorMath.Normalize(toEye);
                 // False when eye and target coincide, because Normalize then returns the +Z
                 // fallback rather than a real direction.
-                return CylindricalClipManipulatorMath.Length(toEye) > 1e-6f;
+                return CylindricalClipManipulatorMath.Length(toEye) > CylindricalClipManipulatorMath.MinAxisLength;
             }
             catch
             {

@@ -273,7 +273,7 @@ namespace WELBETOR.Plugins.PointCloud
             // point along the view ray.
             worldPoint = Add(rayOrigin, Scale(rayDirection, 1f));
 
-            return CylindricalClipManipulatorMath.Length(rayDirection) > 1e-6f;
+            return CylindricalClipManipulatorMath.Length(rayDirection) > CylindricalClipManipulatorMath.MinAxisLength;
         }
 
         internal static bool TryResolveWorldPointOnViewPlane(
@@ -359,7 +359,7 @@ namespace WELBETOR.Plugins.PointCloud
 
             rayOrigin = near;
             rayDirection = Subtract(far, near);
-            if (CylindricalClipManipulatorMath.Length(rayDirection) < 1e-6f)
+            if (CylindricalClipManipulatorMath.Length(rayDirection) < CylindricalClipManipulatorMath.MinAxisLength)
                 return false;
 
             rayDirection = CylindricalClipManipulatorMath.Normalize(rayDirection);
