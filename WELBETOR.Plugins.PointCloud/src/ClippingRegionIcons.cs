@@ -46,8 +46,7 @@ namespace WELBETOR.Plugins.PointCloud
             if (KindCache.TryGetValue(kind, out ImageSource icon))
                 return icon;
 
-            var iconResource = GetIconResource(kind);
-            var converted = ConvertToImageSource(iconResource);
+            var converted = ConvertToImageSource(GetIconResource(kind));
             KindCache[kind] = converted;
             return converted;
         }
