@@ -50,7 +50,7 @@ namespace WELBETOR.Plugins.PointCloud
             this.PointCloudObject = externalOperation?.ConstObject as PointCloudObject;
         }
 
-        public override int ID => 9;
+        public override int ID => (int)Commands.ClippingRegions;
 
         public override void OnInitialize(InitializeEventArgs e)
         {
