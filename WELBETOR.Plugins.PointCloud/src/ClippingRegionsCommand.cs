@@ -376,8 +376,7 @@ namespace WELBETOR.Plugins.PointCloud
             {
                 // Operations that do not hold a point cloud give null, which
                 // CaptureOriginalClippingRegions ignores.
-                var pco = op.ConstObject as PointCloudObject;
-                CaptureOriginalClippingRegions(pco);
+                CaptureOriginalClippingRegions(op.ConstObject as PointCloudObject);
             }
         }
 

@@ -330,9 +330,7 @@ namespace WELBETOR.Plugins.PointCloud
 
         private void UpdateActiveRegionComboBoxState()
         {
-            var enabled = SelectedObject?.PointCloudObject != null;
-
-            ActiveRegionComboBox.IsEnabled = enabled;
+            ActiveRegionComboBox.IsEnabled = SelectedObject?.PointCloudObject != null;
         }
 
         internal string? GetSelectedActiveRegionName()
