@@ -439,11 +439,11 @@ namespace WELBETOR.Plugins.PointCloud
 
                 if (_originalActiveClippingRegionNames.TryGetValue(pointCloudObject, out var activeNames) && activeNames != null)
                 {
-                    foreach (var pair2 in activeNames)
+                    foreach (var renderEntry in activeNames)
                     {
-                        if (pair2.Key == null)
+                        if (renderEntry.Key == null)
                             continue;
-                        pair2.Key.ActiveClippingRegionName = pair2.Value;
+                        renderEntry.Key.ActiveClippingRegionName = renderEntry.Value;
                     }
                 }
 
