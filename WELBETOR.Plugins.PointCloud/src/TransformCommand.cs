@@ -110,7 +110,7 @@ namespace WELBETOR.Plugins.PointCloud
 
         public override int ID
         {
-            get { return 0x4; }
+            get { return (int)Commands.Transform; }
         }
 
         public override void OnInitialize(InitializeEventArgs e)
