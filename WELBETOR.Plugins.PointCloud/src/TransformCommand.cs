@@ -1241,8 +1241,8 @@ namespace WELBETOR.Plugins.PointCloud
             Matrix deltaMatrix = baseMatrix.Transpose().Multiply(targetMatrix);
 
             // Fit Euler angles for assigning panel rotation fields
-            double r20 = deltaMatrix[0, 2];
-            double yaw = Math.Sqrt(Math.Max(0.0, 1.0 - r20 * r20));
+            double r02 = deltaMatrix[0, 2];
+            double cosY = Math.Sqrt(Math.Max(0.0, 1.0 - r02 * r02));
 
             double rotX;
             double rotY;
@@ -1250,16 +1250,16 @@ namespace WELBETOR.Plugins.PointCloud
 
             // The threshold keeps Atan2 away from two nearly-zero arguments, whose result would be
             // numerically meaningless.
-            if (yaw > 1e-8)
+            if (cosY > 1e-8)
             {
                 rotX = Math.Atan2(-deltaMatrix[1, 2], deltaMatrix[2, 2]);
-                rotY = Math.Atan2(r20, yaw);
+                rotY = Math.Atan2(r02, cosY);
                 rotZ = Math.Atan2(-deltaMatrix[0, 1], deltaMatrix[0, 0]);
             }
             else
             {
                 rotX = Math.Atan2(deltaMatrix[2, 1], deltaMatrix[1, 1]);
-                rotY = Math.Atan2(r20, yaw);
+                rotY = Math.Atan2(r02, cosY);
                 rotZ = 0.0;
             }
 
