@@ -426,22 +426,22 @@ namespace WELBETOR.Plugins.PointCloud
         /// <summary>
         /// Handles selected object for CS selection
         /// </summary>
-        private void HandleSelectedObject(ModelObject obj)
+        private void HandleSelectedObject(ModelObject selectedObject)
         {
             if (!_waitingForSourceCSSelection && !_waitingForTargetCSSelection)
                 return;
             
-            if (obj == null)
+            if (selectedObject == null)
                 return;
 
-            switch (obj.GroupType)
+            switch (selectedObject.GroupType)
             {
                 case ObjectType.Object3D:
                 case ObjectType.ConstructionPlane:
-                    uint objectId = (uint)obj.ObjectId;
+                    uint objectId = (uint)selectedObject.ObjectId;
                     
                     // Check if object is Object3D (for type safety in mark manager)
-                    Object3D obj3D = obj as Object3D;
+                    Object3D obj3D = selectedObject as Object3D;
                     // ConstructionPlane objects that are not Object3D are dropped here, because
                     // the mark manager only accepts Object3D.
                     if (obj3D == null)
