@@ -873,8 +873,7 @@ namespace WELBETOR.Plugins.PointCloud
                 if (render != null)
                 {
                     // The returned matrix is passed straight to the render and is not kept.
-                    float[] unused = CalculateTransformationMatrix(render);
-                    render.SetModelTransformation(unused);
+                    render.SetModelTransformation(CalculateTransformationMatrix(render));
                 }
             }
         }

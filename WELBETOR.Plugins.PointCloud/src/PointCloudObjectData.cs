@@ -761,7 +761,6 @@ namespace WELBETOR.Plugins.PointCloud
                 { inYAxis.X, inYAxis.Y, inYAxis.Z },
                 { inZAxis.X, inZAxis.Y, inZAxis.Z }
             }));
-            Matrix inverseMatrix = matrix;
             // The translation is chosen so the source origin lands on outOrigin. With identity
             // axes, inOrigin (10, 0, 0) and outOrigin (0, 0, 0), prMatrix is (10, 0, 0) and
             // tMatrix is (-10, 0, 0).
@@ -772,7 +771,7 @@ namespace WELBETOR.Plugins.PointCloud
             double M03 = tMatrix.X;
             double M13 = tMatrix.Y;
             double M23 = tMatrix.Z;
-            return inverseMatrix.ToOpenGLMatrix4x4(M03, M13, M23);
+            return matrix.ToOpenGLMatrix4x4(M03, M13, M23);
         }
     }
 }
