@@ -723,24 +723,24 @@ namespace WELBETOR.Plugins.PointCloud
                     // Translation values are scaled by the document's linear unit coefficient. For
                     // example, a step of 2 with a factor of 1000 moves 2000 base units.
                     double dist = step.Value * factor;
-                    Direction X;
+                    Direction axis;
                     switch (step.Axis)
                     {
                         case TransformationAxis.X:
-                            X = new Direction(dsMatrix[0, 0], dsMatrix[1, 0], dsMatrix[2, 0]);
+                            axis = new Direction(dsMatrix[0, 0], dsMatrix[1, 0], dsMatrix[2, 0]);
                             break;
                         case TransformationAxis.Y:
-                            X = new Direction(dsMatrix[0, 1], dsMatrix[1, 1], dsMatrix[2, 1]);
+                            axis = new Direction(dsMatrix[0, 1], dsMatrix[1, 1], dsMatrix[2, 1]);
                             break;
                         case TransformationAxis.Z:
-                            X = new Direction(dsMatrix[0, 2], dsMatrix[1, 2], dsMatrix[2, 2]);
+                            axis = new Direction(dsMatrix[0, 2], dsMatrix[1, 2], dsMatrix[2, 2]);
                             break;
                         // A translation on an unknown axis is skipped without moving the point.
                         default:
                             continue;
                     }
-                    X = Utils.NormalizeDirection(X);
-                    targetPoint = new Point3D(targetPoint.X + X.X * dist, targetPoint.Y + X.Y * dist, targetPoint.Z + X.Z * dist);
+                    axis = Utils.NormalizeDirection(axis);
+                    targetPoint = new Point3D(targetPoint.X + axis.X * dist, targetPoint.Y + axis.Y * dist, targetPoint.Z + axis.Z * dist);
                 }
             }
 
