@@ -44,9 +44,9 @@ namespace WELBETOR.Plugins.PointCloud
         protected override bool Equals(ProxyObject obj) { return false; }
 
         // ProxyOperation
-        protected override int TypeID { get { return 1; } }
+        protected override int TypeID { get { return (int)TFProxyObjectsId.PointCloudObject; } }
         protected override string TypeName { get { return Resources.IDS_PointCloudObjectName; } }
-        protected override int IconID { get { return 0; } }
+        protected override int IconID { get { return (int)ObjectTypeIcons.PointCloudObject; } }
         /// <summary>
         /// The stream version is the largest member of _Version, so adding a new member raises the
         /// version written by Write and passed to Read.

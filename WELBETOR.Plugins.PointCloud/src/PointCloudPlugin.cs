@@ -123,7 +123,7 @@ namespace WELBETOR.Plugins.PointCloud
             // would handle.
             if (!IsLicenseValid) return;
             //Обработка контекстного меню для проекции
-            if (cmdId == 1013 && document.Selection is { } selection && selection.GetSize() > 0)
+            if (cmdId == (int)ObjectCommands.ApplySection && document.Selection is { } selection && selection.GetSize() > 0)
             {
                 if (selection.GetAt(0) is Section3D section3D)
                     OnApplySection(document, section3D);
@@ -244,7 +244,7 @@ namespace WELBETOR.Plugins.PointCloud
                 // The entry is added only when some point cloud renders in this view. Its checked
                 // state shows whether any of those renders already has the section.
                 if (activePointCloud)
-                    args.Menu.Append(1013, Resources.IDS_ApplySection, true, sectionExist, this);
+                    args.Menu.Append((int)ObjectCommands.ApplySection, Resources.IDS_ApplySection, true, sectionExist, this);
             }
         }
 
@@ -364,7 +364,7 @@ namespace WELBETOR.Plugins.PointCloud
                 {
                     // Type id 1 is the only object type this plugin creates. Any other id, or a
                     // constructor exception, gives null back to the host.
-                    case 1: return new PointCloudObject(ownerHandle);
+                    case (int)TFProxyObjectsId.PointCloudObject: return new PointCloudObject(ownerHandle);
                 }
                 return null;
             }
@@ -460,7 +460,7 @@ namespace WELBETOR.Plugins.PointCloud
             // this, registrations from an earlier tool pass would block the new delegates.
             _commandInfos.Clear();
 
-            RegisterObjectTypeIcon(0, LoadIconResource("PointCloudObject"));
+            RegisterObjectTypeIcon((int)ObjectTypeIcons.PointCloudObject, LoadIconResource("PointCloudObject"));
 
             RegisterCommand(Commands.Convert, OnConvert, CanRunDocumentCommand);
             RegisterCommand(Commands.Open, OnOpen, CanRunDocumentCommand);
@@ -476,14 +476,14 @@ namespace WELBETOR.Plugins.PointCloud
             // Object command ids 11 to 1011 are render-mode entries and 1016 to 2016 are
             // clipping-region entries, with one id per item in each block. The fixed ids 1013 to
             // 1015 sit between them, so neither block can grow without clashing.
-            RegisterObjectCommand(11, Resources.IDS_RenderMode);
-            for (int i = 12; i < 1012; i++)
+            RegisterObjectCommand((int)ObjectCommands.NoRender, Resources.IDS_RenderMode);
+            for (int i = (int)ObjectCommands.RenderMode1; i < (int)ObjectCommands.RenderModeN; i++)
                 RegisterObjectCommand(i, Resources.IDS_RenderMode);
-            RegisterObjectCommand(1013, Resources.IDS_ApplySection);
-            RegisterObjectCommand(1014, Resources.IDS_ExportPointCloud);
-            RegisterObjectCommand(1015, Resources.IDS_pointCloudObject_MetadataInfo);
-            RegisterObjectCommand(1016, Resources.IDS_ClippingRegions_Menu);
-            for (int i = 1017; i < 2017; i++)
+            RegisterObjectCommand((int)ObjectCommands.ApplySection, Resources.IDS_ApplySection);
+            RegisterObjectCommand((int)ObjectCommands.ExportPoints, Resources.IDS_ExportPointCloud);
+            RegisterObjectCommand((int)ObjectCommands.ShowMetadataInfo, Resources.IDS_pointCloudObject_MetadataInfo);
+            RegisterObjectCommand((int)ObjectCommands.NoActiveClippingRegion, Resources.IDS_ClippingRegions_Menu);
+            for (int i = (int)ObjectCommands.ClippingRegion1; i < (int)ObjectCommands.ClippingRegionN; i++)
                 RegisterObjectCommand(i, Resources.IDS_ClippingRegions_Menu);
 
             Menu menu = new Menu();
