@@ -39,7 +39,7 @@ namespace WELBETOR.Plugins.PointCloud
             Document = document;
         }
 
-        public override int ID => 6;
+        public override int ID => (int)Commands.CreateNodes;
 
         public override void OnInitialize(InitializeEventArgs e)
         {

@@ -36,7 +36,7 @@ namespace WELBETOR.Plugins.PointCloud
             Document = document;
         }
 
-        public override int ID => 7;
+        public override int ID => (int)Commands.CreatePlanes;
 
         public override void OnInitialize(InitializeEventArgs e)
         {
