@@ -707,28 +707,28 @@ namespace WELBETOR.Plugins.PointCloud
                         point3D = null;
                     }
 
-                    var point3D1 = ConvertPointFromMetersToUserUnits(point3D);
-                    var plane1 = ConvertPlaneFromMetersToUserUnits(plane);
+                    var pointInUserUnits = ConvertPointFromMetersToUserUnits(point3D);
+                    var planeInUserUnits = ConvertPlaneFromMetersToUserUnits(plane);
 
-                    if (plane1 != null && point3D1 != null)
+                    if (planeInUserUnits != null && pointInUserUnits != null)
                     {
-                        plane1 = new Plane(point3D1,
-                            new Direction(plane1.Normal.X, plane1.Normal.Y, plane1.Normal.Z),
-                            new Direction(plane1.XAxis.X, plane1.XAxis.Y, plane1.XAxis.Z));
+                        planeInUserUnits = new Plane(pointInUserUnits,
+                            new Direction(planeInUserUnits.Normal.X, planeInUserUnits.Normal.Y, planeInUserUnits.Normal.Z),
+                            new Direction(planeInUserUnits.XAxis.X, planeInUserUnits.XAxis.Y, planeInUserUnits.XAxis.Z));
                     }
 
-                    if (origin != null && plane1 != null)
+                    if (origin != null && planeInUserUnits != null)
                     {
-                        var planeOrigin = point3D1 ?? plane1.Origin;
+                        var planeOrigin = pointInUserUnits ?? planeInUserUnits.Origin;
                         var planeOriginInUserUnits = new Point3D(planeOrigin.X, planeOrigin.Y, planeOrigin.Z);
-                        var planePickPoint = point3D1 ?? origin;
+                        var planePickPoint = pointInUserUnits ?? origin;
                         addedPlane = new SelectedPlane
                         {
                             Points = new List<Point3D>() { planePickPoint },
-                            Plane = plane1,
+                            Plane = planeInUserUnits,
                             Origin = planeOriginInUserUnits,
-                            Normal = new Direction(plane1.Normal.X, plane1.Normal.Y, plane1.Normal.Z),
-                            XAxis = new Direction(plane1.XAxis.X, plane1.XAxis.Y, plane1.XAxis.Z)
+                            Normal = new Direction(planeInUserUnits.Normal.X, planeInUserUnits.Normal.Y, planeInUserUnits.Normal.Z),
+                            XAxis = new Direction(planeInUserUnits.XAxis.X, planeInUserUnits.XAxis.Y, planeInUserUnits.XAxis.Z)
                         };
                     }
                     // Only the first cloud that returns a plane is used, even when other clouds
