@@ -366,12 +366,11 @@ namespace WELBETOR.Plugins.PointCloud
                 return new FloatVector((float)p1.X, (float)p1.Y, (float)p1.Z);
             }).ToArray();
 
-            var decoration = new DecorationPolyline($"PlaneMarker_{Guid.NewGuid():N}", coords)
+            return new DecorationPolyline($"PlaneMarker_{Guid.NewGuid():N}", coords)
             {
                 Color = color,
                 LineWidth = Constants.PlaneDecorationLineWidth
             };
-            return decoration;
         }
 
         /// <summary>
