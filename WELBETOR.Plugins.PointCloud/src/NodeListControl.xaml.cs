@@ -56,13 +56,11 @@ namespace WELBETOR.Plugins.PointCloud
             this.Loaded += NodeListControl_Loaded;
             
             LoadRemoveButtonIcon();
-            var removeT = new ToolTip { Content = Properties.Resources.IDS_NodeList_RemoveSelected };
-            RemoveButton.ToolTip = removeT;
+            RemoveButton.ToolTip = new ToolTip { Content = Properties.Resources.IDS_NodeList_RemoveSelected };
             // Keeps the tooltip visible while Remove is disabled with no selection.
             System.Windows.Controls.ToolTipService.SetShowOnDisabled(RemoveButton, true);
             LoadClearButtonIcon();
-            var clearT = new ToolTip { Content = Properties.Resources.IDS_NodeList_ClearAll };
-            ClearButton.ToolTip = clearT;
+            ClearButton.ToolTip = new ToolTip { Content = Properties.Resources.IDS_NodeList_ClearAll };
             System.Windows.Controls.ToolTipService.SetShowOnDisabled(ClearButton, true);
         }
         
