@@ -625,21 +625,21 @@ namespace WELBETOR.Plugins.PointCloud
             if (hitPoint == null)
                 return;
 
-            var nodePoint = ConvertPointFromMetersToUserUnits(hitPoint);
+            var pointInUserUnits = ConvertPointFromMetersToUserUnits(hitPoint);
             // A click that lands within the linear tolerance of an already collected point on
             // every axis is ignored, so duplicates do not skew the fit.
             foreach (var existing in SeveralModePoints)
             {
                 if (existing?.Point == null) continue;
                 var ep = ConvertPointFromUserUnitsToMeters(existing.Point);
-                var np = ConvertPointFromUserUnitsToMeters(nodePoint);
+                var np = ConvertPointFromUserUnitsToMeters(pointInUserUnits);
                 if (Math.Abs(ep.X - np.X) < Constants.LinearTolerance &&
                     Math.Abs(ep.Y - np.Y) < Constants.LinearTolerance &&
                     Math.Abs(ep.Z - np.Z) < Constants.LinearTolerance)
                     return;
             }
 
-            var selectedPoint = new SelectedPoint { Point = nodePoint };
+            var selectedPoint = new SelectedPoint { Point = pointInUserUnits };
             SeveralModePoints.Add(selectedPoint);
             if (PlanesWindow?.PlaneListForm != null)
                 PlanesWindow.PlaneListForm.SetSelectedSeveralPoint(selectedPoint);
