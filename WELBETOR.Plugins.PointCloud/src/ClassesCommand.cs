@@ -24,7 +24,7 @@ namespace WELBETOR.Plugins.PointCloud
       PointCloudObject = externalOperation?.ConstObject as PointCloudObject;
     }
 
-    public override int ID => 10;
+    public override int ID => (int)Commands.Classes;
 
     public override void OnInitialize(InitializeEventArgs e)
     {

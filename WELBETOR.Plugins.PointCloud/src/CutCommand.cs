@@ -22,7 +22,7 @@ namespace WELBETOR.Plugins.PointCloud
 			this.PointCloudObject = externalOperation?.ConstObject as PointCloudObject;
 		}
 
-		public override int ID => 8;
+		public override int ID => (int)Commands.Cut;
 
 		#region Properties
 

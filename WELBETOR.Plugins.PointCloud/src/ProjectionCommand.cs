@@ -114,7 +114,7 @@ namespace WELBETOR.Plugins.PointCloud
         /// <summary>
         /// Command ID.
         /// </summary>
-        public override int ID => 5;
+        public override int ID => (int)Commands.Projection;
 
         /// <summary>
         /// Initialization of the "properties" panel.
