@@ -45,23 +45,23 @@ namespace WELBETOR.Plugins.PointCloud
                 return null;
             }
 
-            RenderWrapper pointCloudDoc = null;
+            RenderWrapper render = null;
             if (!string.IsNullOrWhiteSpace(pointCloudObject.Data.Folder))
             {
                 var documentPath = (document != null) ? document.FilePath : null;
                 var absolutePath = PointCloudObject.ToAbsolutePath(pointCloudObject.Data.Folder, documentPath);
-                pointCloudDoc = Session.Create(absolutePath);
+                render = Session.Create(absolutePath);
             }
             else if (pointCloudObject.Data.Link != null)
-                pointCloudDoc = Session.Create(pointCloudObject.Data.Link);
+                render = Session.Create(pointCloudObject.Data.Link);
 
-            if (pointCloudDoc == null)
+            if (render == null)
             {
                 AlertUtils.ShowError(document, Properties.Resources.IDS_WrongLink);
                 return null;
             }
 
-            return pointCloudDoc;
+            return render;
         }
 
         /// <summary>
@@ -153,10 +153,10 @@ namespace WELBETOR.Plugins.PointCloud
             return new Geometry.Plane(origin, normal, axis);
         }
 
-        internal Model2DWorkplane CreateWorkplane(StandardWorkplane.StandardType i_view, Node i_knot, Node3D i_node, Page i_page)
+        internal Model2DWorkplane CreateWorkplane(StandardWorkplane.StandardType i_view, Node i_baseNode, Node3D i_node, Page i_page)
         {
             var workplane = new StandardWorkplane(Layout.Document, i_view);
-            ((Model2DWorkplane)workplane).BaseNode = i_knot;
+            ((Model2DWorkplane)workplane).BaseNode = i_baseNode;
             ((Model2DWorkplane)workplane).TargetNode = i_node;
             ((WorkSurface)workplane).Page = i_page;
             return workplane;
@@ -195,10 +195,10 @@ namespace WELBETOR.Plugins.PointCloud
 
             // This node, placed at the page center, is the 2D anchor that the workplane aligns
             // with the 3D node at the cloud box center.
-            var left = new FreeNode(Layout.Document);
-            ((Object2D)left).Page = page;
-            left.X = Center.X;
-            left.Y = Center.Y;
+            var baseNode = new FreeNode(Layout.Document);
+            ((Object2D)baseNode).Page = page;
+            baseNode.X = Center.X;
+            baseNode.Y = Center.Y;
 
             var node = new CoordinateNode3D(Layout.Document);
             var box = Render.TransformedBox;
@@ -209,7 +209,7 @@ namespace WELBETOR.Plugins.PointCloud
             node.X = (min.X + max.X) * 0.5 * Constants.Mm;
             node.Y = (min.Y + max.Y) * 0.5 * Constants.Mm;
             node.Z = (min.Z + max.Z) * 0.5 * Constants.Mm;
-            var workplane = CreateWorkplane(StandardType, left, node, page);
+            var workplane = CreateWorkplane(StandardType, baseNode, node, page);
 
             // The size on the page is the model bounds times Mm times the chosen scale. The image
             // nodes are centered on Center.
@@ -232,9 +232,9 @@ namespace WELBETOR.Plugins.PointCloud
 
             // ResolutionDPI is divided by the inch length to get pixels per drawing unit. For
             // example, 96 / 25.4 is about 3.78 px/mm, so a 100 mm wide view gives 377 px.
-            var dpi = ProjectionLayout.ResolutionDPI / Constants.Inch;
-            int bitmapWidth = (int)(width * dpi);
-            int bitmapHeight = (int)(height * dpi);
+            var pixelsPerMm = ProjectionLayout.ResolutionDPI / Constants.Inch;
+            int bitmapWidth = (int)(width * pixelsPerMm);
+            int bitmapHeight = (int)(height * pixelsPerMm);
             var path = CreatePicturePath();
 
             // A Picture is added only if rendering reports success and the file actually exists.
