@@ -80,13 +80,13 @@ namespace WELBETOR.Plugins.PointCloud
             Tuple<string, string> recent;
             RecentPointCloud.TryGetValue(localFile, out recent);
             
-            foreach (ExternalOperation medium in Document3D.GetExternalOperations(Layout.Document))
+            foreach (ExternalOperation operation in Document3D.GetExternalOperations(Layout.Document))
             {
                 // With no remembered entry the first external operation is taken; with one, only
                 // the operation whose id text matches it.
-                if ((recent == null || medium.ObjectId.ToString() == recent.Item1))
+                if ((recent == null || operation.ObjectId.ToString() == recent.Item1))
                 {
-                    Layout.PointCloudObject = medium;
+                    Layout.PointCloudObject = operation;
                     break;
                 }
             }
