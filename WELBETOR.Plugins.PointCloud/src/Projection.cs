@@ -38,7 +38,7 @@ namespace WELBETOR.Plugins.PointCloud
         internal RenderWrapper CreateRender()
         {
             var document = Layout.Document;
-            var pointCloudObject = Layout.PointCloudObject.ConstObject as PointCloudObject;
+            var pointCloudObject = Layout.PointCloudOperation.ConstObject as PointCloudObject;
             if (pointCloudObject == null)
             {
                 AlertUtils.ShowError(document, Properties.Resources.IDS_IncompleteDataForProjection);
@@ -259,7 +259,7 @@ namespace WELBETOR.Plugins.PointCloud
         /// </summary>
         internal void UpdateParameters()
         {
-            if (Layout.PointCloudObject == null) return;
+            if (Layout.PointCloudOperation == null) return;
             Render = CreateRender();
             if (Render == null) return;
 

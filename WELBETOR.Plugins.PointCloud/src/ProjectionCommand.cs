@@ -43,7 +43,7 @@ namespace WELBETOR.Plugins.PointCloud
         /// </summary>
         private void UpdateProjections()
         {
-            if (Layout.View2D == null || Layout.PointCloudObject == null)
+            if (Layout.View2D == null || Layout.PointCloudOperation == null)
                 return;
 
             Projections = new List<Projection>();
@@ -86,15 +86,15 @@ namespace WELBETOR.Plugins.PointCloud
                 // the operation whose id text matches it.
                 if ((recent == null || operation.ObjectId.ToString() == recent.Item1))
                 {
-                    Layout.PointCloudObject = operation;
+                    Layout.PointCloudOperation = operation;
                     break;
                 }
             }
 
             // find first enabled render mode
-            if (Layout.PointCloudObject != null)
+            if (Layout.PointCloudOperation != null)
             {
-                PointCloudObject ptCloud = Layout.PointCloudObject.ConstObject as PointCloudObject;
+                PointCloudObject ptCloud = Layout.PointCloudOperation.ConstObject as PointCloudObject;
                 if (ptCloud != null)
                 {
                     foreach (RenderMode mode in ptCloud.Modes)

@@ -6,7 +6,7 @@ namespace WELBETOR.Plugins.PointCloud
 
     {
         public WelbeTor.Model.Model2D.View2D View2D { get; set; }
-        public WelbeTor.Model.Model3D.ExternalOperation PointCloudObject { get; set; }        
+        public WelbeTor.Model.Model3D.ExternalOperation PointCloudOperation { get; set; }        
         public double Scale { get; set; } = 1;
         /// <summary>
         /// -1 means no scale list entry is chosen; Scale then holds the value, 1 by default.
