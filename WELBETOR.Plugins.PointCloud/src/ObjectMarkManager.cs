@@ -22,8 +22,7 @@ namespace WELBETOR.Plugins.PointCloud
         public void Highlight(Object3D obj, bool distinct = true)
         {
             // Throws NullReferenceException if obj is null.
-            var id = (uint)obj.ObjectId;
-            Highlight(id, distinct);
+            Highlight((uint)obj.ObjectId, distinct);
         }
 
         private void Highlight(uint id, bool distinct)
@@ -38,8 +37,7 @@ namespace WELBETOR.Plugins.PointCloud
 
         public void Select(Object3D obj, bool distinct = false)
         {
-            var id = (uint)obj.ObjectId;
-            Select(id, distinct);
+            Select((uint)obj.ObjectId, distinct);
         }
 
         public void Select(uint id, bool distinct = false)

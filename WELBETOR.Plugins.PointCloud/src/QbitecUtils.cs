@@ -25,8 +25,7 @@ namespace WELBETOR.Plugins.PointCloud
             {
                 var json = File.ReadAllText(path);
                 JToken jToken = JToken.Parse(json);
-                string name = jToken["name"]?.Value<string>();
-                return name;
+                return jToken["name"]?.Value<string>();
             }
             catch (Exception)
             {
