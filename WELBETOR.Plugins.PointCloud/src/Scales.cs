@@ -79,11 +79,11 @@ namespace WELBETOR.Plugins.PointCloud
         private static double FindScale(int i)
         {
             // Index of the custom entry, the last one in the table.
-            int u = List.Count(m => true) - 1;
-            if (i < u && i >= 0)
+            int customIndex = List.Count(m => true) - 1;
+            if (i < customIndex && i >= 0)
                 return List[i].Scale;
             else
-                return List[u].Scale;
+                return List[customIndex].Scale;
         }
 
         /// <summary>

@@ -59,10 +59,10 @@ namespace WELBETOR.Plugins.PointCloud
 
         internal static string GetApplicationDirectoryPath(string filename = "")
         {
-            string exe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if (!string.IsNullOrEmpty(filename))
-                exe = Path.Combine(exe, filename);
-            return exe;
+                path = Path.Combine(path, filename);
+            return path;
         }
 
         /// <summary>
