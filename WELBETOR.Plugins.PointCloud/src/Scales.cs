@@ -120,9 +120,9 @@ namespace WELBETOR.Plugins.PointCloud
 
         /// <summary>
         /// Finds the largest standard scale, optionally reduced by powers of 1000, that does not
-        /// exceed dScale and lies within half of it. Example: dScale 0.0045 fails at multiplier 1
-        /// (closest 1/250 leaves 0.0005, not below 0.00225? it is, so 1/250 is returned with index
-        /// set).
+        /// exceed dScale and lies within half of it. Example: dScale 0.0045 is met at multiplier 1
+        /// by 1/250, whose gap of 0.0005 is below 0.00225, so 1/250 is returned with the index
+        /// set.
         /// </summary>
         public static double FindMostSuitableScale(double dScale, out int nScaleIndex)
         {
