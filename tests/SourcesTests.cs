@@ -154,7 +154,7 @@ namespace PointCloud.Tests
             using (var host = new PluginHost())
             {
                 Document document = host.NewSavedDocument();
-                PluginHost.Call(host.Plugin, "CreatepointCloudObjectByPath", document, Directory.CreateDirectory(Path.Combine(host.Folder, "empty")).FullName);
+                PluginHost.Call(host.Plugin, "CreatePointCloudObjectByPath", document, Directory.CreateDirectory(Path.Combine(host.Folder, "empty")).FullName);
 
                 Assert.Empty(Clouds(document));
                 Assert.Empty(document.Transactions);
@@ -196,8 +196,8 @@ namespace PointCloud.Tests
                 {
                     Document document = host.NewSavedDocument();
                     var link = new Uri(prefix + "hall/");
-                    PluginHost.Call(host.Plugin, "CreatepointCloudObjectByUri", document, link);
-                    PluginHost.Call(host.Plugin, "CreatepointCloudObjectByUri", document, new Uri(prefix + "nothing/"));
+                    PluginHost.Call(host.Plugin, "CreatePointCloudObjectByUri", document, link);
+                    PluginHost.Call(host.Plugin, "CreatePointCloudObjectByUri", document, new Uri(prefix + "nothing/"));
 
                     var pointCloudObject = (PointCloudObject)Assert.Single(Clouds(document)).ConstObject;
                     Assert.Equal(link, pointCloudObject.Data.Link);

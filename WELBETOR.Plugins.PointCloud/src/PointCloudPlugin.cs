@@ -306,7 +306,7 @@ namespace WELBETOR.Plugins.PointCloud
         /// the first render mode. The folder is checked before any transaction starts, so a
         /// rejected path leaves no open change.
         /// </summary>
-        private void CreatepointCloudObjectByPath(Document targetDoc, string folder)
+        private void CreatePointCloudObjectByPath(Document targetDoc, string folder)
         {
             if (!Session.CheckPath(folder))
             {
@@ -337,7 +337,7 @@ namespace WELBETOR.Plugins.PointCloud
         /// Same as the folder path, but the data stays remote: only the link is stored, and it is
         /// checked with Session.CheckLink first.
         /// </summary>
-        private void CreatepointCloudObjectByUri(Document targetDoc, Uri uri)
+        private void CreatePointCloudObjectByUri(Document targetDoc, Uri uri)
         {
             if (!Session.CheckLink(uri.ToString()))
             {
@@ -601,7 +601,7 @@ namespace WELBETOR.Plugins.PointCloud
                 // created.
                 string path = Utils.ConvertPointCloudsToQbitec(document, fdlg.FileName);
 
-                if (!string.IsNullOrWhiteSpace(path)) CreatepointCloudObjectByPath(document, path);
+                if (!string.IsNullOrWhiteSpace(path)) CreatePointCloudObjectByPath(document, path);
             }
         }
 
@@ -614,7 +614,7 @@ namespace WELBETOR.Plugins.PointCloud
                 if (fdlg.ShowDialog() == CommonFileDialogResult.Ok)
                 {
                     string path = fdlg.FileName;
-                    CreatepointCloudObjectByPath(document, path);
+                    CreatePointCloudObjectByPath(document, path);
                 }
             }
         }
@@ -625,7 +625,7 @@ namespace WELBETOR.Plugins.PointCloud
             if (dialog.ShowDialog().GetValueOrDefault())
             {
                 // The Uri constructor throws on text it cannot parse. That is not caught here.
-                CreatepointCloudObjectByUri(document, new Uri(dialog.Url));
+                CreatePointCloudObjectByUri(document, new Uri(dialog.Url));
             }
         }
 
