@@ -68,7 +68,7 @@ namespace WelbeTor.Plugins.PointCloud
 
         private static ClassificationCatalog Load(Func<Qbitec.Cloud> open)
         {
-            ClassificationCatalog catalog = Module1.CreateClassificationCatalog();
+            ClassificationCatalog catalog = BridgeUtils.CreateClassificationCatalog();
             try
             {
                 Qbitec.Cloud cloud = open?.Invoke();
@@ -92,7 +92,7 @@ namespace WelbeTor.Plugins.PointCloud
             }
             catch (Exception)
             {
-                Module1.ClearClassificationCatalog(catalog);
+                BridgeUtils.ClearClassificationCatalog(catalog);
             }
 
             return catalog;

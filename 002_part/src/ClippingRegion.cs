@@ -18,12 +18,12 @@ namespace WelbeTor.Plugins.PointCloud
         /// </summary>
         public static ClippingRegion Read(BinaryReader reader)
         {
-            return Module1.ReadClippingRegion(reader);
+            return BridgeUtils.ReadClippingRegion(reader);
         }
 
         public void Write(BinaryWriter writer)
         {
-            Module1.WriteClippingRegion(writer, this);
+            BridgeUtils.WriteClippingRegion(writer, this);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace WelbeTor.Plugins.PointCloud
         public ClippingRegion[] Regions
         {
             get => regions;
-            set => regions = Module1.CopyClippingRegions(value);
+            set => regions = BridgeUtils.CopyClippingRegions(value);
         }
 
         public void AddRegion(ClippingRegion region)

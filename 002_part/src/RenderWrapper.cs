@@ -51,7 +51,7 @@ namespace WelbeTor.Plugins.PointCloud
                 fixed (float* matrix = Native.GetModel(), localMinimum = Native.Cloud.Minimum, localMaximum = Native.Cloud.Maximum)
                 fixed (float* worldMinimum = minimum, worldMaximum = maximum)
                 {
-                    Module1.TransformBounds(matrix, localMinimum, localMaximum, worldMinimum, worldMaximum);
+                    BridgeUtils.TransformBounds(matrix, localMinimum, localMaximum, worldMinimum, worldMaximum);
                 }
 
                 return ToBox(minimum, maximum);
@@ -168,19 +168,19 @@ namespace WelbeTor.Plugins.PointCloud
 
             engineView.Resize(view.Width, view.Height);
             Viewport current = new Viewport();
-            *Module1.ToNativeViewport(current) = engineView.Viewport;
+            *BridgeUtils.ToNativeViewport(current) = engineView.Viewport;
             if (viewport == null)
             {
                 viewport = current;
             }
             else
             {
-                Module1.CopyViewport(viewport, current);
+                BridgeUtils.CopyViewport(viewport, current);
             }
 
             fixed (float* matrix = engineView.GetViewProjection())
             {
-                viewProjection = Module1.ToMatrix4f(matrix);
+                viewProjection = BridgeUtils.ToMatrix4f(matrix);
             }
 
             return true;

@@ -22,7 +22,7 @@ namespace WelbeTor.Plugins.PointCloud
         public Viewport ClipViewport
         {
             get => clipViewport;
-            set => clipViewport = Module1.CloneViewport(value);
+            set => clipViewport = BridgeUtils.CloneViewport(value);
         }
 
         public Matrix4f ViewProjection { get; set; }
@@ -50,7 +50,7 @@ namespace WelbeTor.Plugins.PointCloud
         public Viewport ClipViewport
         {
             get => clipViewport;
-            set => clipViewport = Module1.CloneViewport(value);
+            set => clipViewport = BridgeUtils.CloneViewport(value);
         }
 
         public Matrix4f ViewProjection { get; set; }
@@ -65,7 +65,7 @@ namespace WelbeTor.Plugins.PointCloud
 
         public PolygonalClippingRegion(Vector2f[] vertices, Viewport viewport, Matrix4f viewProjection)
         {
-            Vertices = Module1.CopyVertices(vertices);
+            Vertices = BridgeUtils.CopyVertices(vertices);
             ClipViewport = viewport;
             ViewProjection = viewProjection;
         }
@@ -75,7 +75,7 @@ namespace WelbeTor.Plugins.PointCloud
         public Viewport ClipViewport
         {
             get => clipViewport;
-            set => clipViewport = Module1.CloneViewport(value);
+            set => clipViewport = BridgeUtils.CloneViewport(value);
         }
 
         public Matrix4f ViewProjection { get; set; }

@@ -111,7 +111,7 @@ namespace WelbeTor.Plugins.PointCloud
 
             fixed (byte* data = utf8)
             {
-                return Module1.ReadNativeString((sbyte*)data, (ulong)utf8.Length);
+                return BridgeUtils.ReadNativeString((sbyte*)data, (ulong)utf8.Length);
             }
         }
     }

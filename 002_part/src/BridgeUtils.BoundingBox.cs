@@ -1,4 +1,4 @@
-internal unsafe partial class Module1
+internal unsafe partial class BridgeUtils
 {
     /// <summary>
     /// Transforms a local axis-aligned box by a 4x4 column-major matrix into the world box that

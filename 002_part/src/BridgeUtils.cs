@@ -6,7 +6,7 @@ using System.Text;
 using WelbeTor.Plugins.PointCloud;
 using Microsoft.Win32;
 
-internal unsafe partial class Module1
+internal unsafe partial class BridgeUtils
 {
     /// <summary>
     /// Any failure, including a missing key, missing value, access denial or an unsupported value
