@@ -106,9 +106,9 @@ internal unsafe partial class BridgeUtils
     /// </summary>
     internal static void TransformPoint(float* matrix, float* point, float* output)
     {
-        output[0] = (float)((double)matrix[0] * (double)point[0] + (double)matrix[4] * (double)point[1] + (double)matrix[8] * (double)point[2] + matrix[12]);
-        output[1] = (float)((double)matrix[1] * (double)point[0] + (double)matrix[5] * (double)point[1] + (double)matrix[9] * (double)point[2] + matrix[13]);
-        output[2] = (float)((double)matrix[2] * (double)point[0] + (double)matrix[6] * (double)point[1] + (double)matrix[10] * (double)point[2] + matrix[14]);
+        output[0] = (float)((double)matrix[0] * point[0] + (double)matrix[4] * point[1] + (double)matrix[8] * point[2] + matrix[12]);
+        output[1] = (float)((double)matrix[1] * point[0] + (double)matrix[5] * point[1] + (double)matrix[9] * point[2] + matrix[13]);
+        output[2] = (float)((double)matrix[2] * point[0] + (double)matrix[6] * point[1] + (double)matrix[10] * point[2] + matrix[14]);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ internal unsafe partial class BridgeUtils
     {
         for (int i = 0; i < 3; i++)
         {
-            if ((double)minimum[i] > (double)maximum[i])
+            if (minimum[i] > maximum[i])
             {
                 float swap = minimum[i];
                 minimum[i] = maximum[i];
